@@ -1,0 +1,28 @@
+using Eto.Drawing;
+
+namespace DaldaRen.RhinoAgent;
+
+/// <summary>
+/// Holds the brand logo as embedded PNG data so the image ships inside the assembly and needs no
+/// file on disk.
+/// </summary>
+internal static class DaldaRenBrandLogo
+{
+    /// <summary>
+    /// The string must stay valid Base64 of a complete PNG image. Any stray character makes
+    /// Convert.FromBase64String throw when Create runs.
+    /// </summary>
+    private const string PngBase64 = "iVBORw0KGgoAAAANSUhEUgAAAQwAAACXCAYAAADgWmWnAAAACXBIWXMAAAsSAAALEgHS3X78AAAJfklEQVR4nO3d3XEaSxrG8ae3PFXLlbQRSI5AbATGEUgZGEdwcATGESyOYCGClSMQiuCgDFAG0hUXc9F7MY2NUPfwDiDNB/9fFXV80DDTfD3qebt75Lz3AgCLf9TdAADtQWAAMCMwAJgRGADMCAwAZgQGADMCA4AZgQHAjMAAYEZgADAjMACYERgAzAgMAGYEBgAzAgOAGYEBwIzAAGBGYAAwIzAAmBEYAMwIDABmBAYAMwIDgBmBAcCMwABgRmAAMCMwAJgRGADMCAwAZgQGADMCA4AZgQHAjMAAYEZgADAjMACYERgAzAgMAGYEBgAzAgOAGYEBwIzAAGBGYAAwIzAAmBEYAMwIDABmBAYAMwIDgBmBAcCMwABgRmAAMCMwAJgRGADMCAwAZgQGADMCA4BZZwKjl2X9XpYN6m4H0GWtD4xelp33smwq6W9Jd70su+1l2WWtjQI6ynnv627D3npZNpY0knQW+fEPSZNVnj+9a6OADmtlYIRTj6mkix2bPksarfJ8+sZNAk5CqwIjnGpMJX2q+NB7SeNVns+P3CTgpLQiMHpZdi5pLOmvA3c1UxEcy0PbBJyixgdGL8tGKsIiVqfYx7OkiahvAJU1NjBCnWIi6eqNDvGoor5x+0b7BzqncYER6hQTSdfvdMh7FcGxeKfjAa3VqMAIw6Tfazr8TEVwcJoCJDQtMOpuzGdGUoC0D3U3oAucc0NJlxUeMpe08N7Tm2ko59xI0vn2/d77ccX9DCQNIj+ae+/nezStVl0KjMfw312Tud7CUNXmhnyXJOfcL0mTNn5wusw5dynpP4mfLb330wq7Gyh9mj2vsJ9GaP1aEhXDpD8k9Vd5finpW7ivDa4l3TnnJnU3BC+MSn52826taKC2B8YvFUExXhcrV3k+UXF68LPOhlX0l3NuWncj8FtZKFw7516dqpyKtgbGg4oC5U1s1uYqz59WeT6S9G8Vw6Zt8CXUQlCjUHPYdVo7fPuWNFNbA2NkGc0IcyvGb96atG+SPm/dZiXbj9+hTSg3PNI2ndSlomcTLSIFzblzbqF4Ue3COdf33v+eRBa6v/3Evp+2q/BlVfxQzBvo9YjOUtLtrlEbQ1vOVXyZNrvsr4qEoR03W9stvPeVZt2WPJ+FilGISqNQof2WGsXV9vt0Mrz3jbn988MHb7wNKuxz8Bb73bypqHb7yC25PxVf0thjRlvbDRLbjVWs3H1xf+JYl7FtI7eppPOSNqfaMgjtSe13Ieky7GNSst1SUt/wep8bns+TpHHF93FoeI3Wt4lxn6nXpVLbmnJr6ylJFywT91sLakNJX3Zt5Jzrq/jC7tw2bLMIj6liovIZuleSbkNht2zF8UXYLvkahLYttfv5nEn67pxbVChSxnoXjyqK65ZtO4/AaK+d801Cl32uait9LyRNK44EWBYIXskWWhdK1Aj2fD5XKnojpcK+Y+uX5orPl7hwzp1caBAYNQgfztREr+URDzXVfpcFuFK9BdjUF3Gs/Z7Pdaj17HPM23Cr8pjO6nRghAvvDOtux6bwW6msuDc/0nH6SofSN++9k/QvFZPeYoYVexnrfe4ayp6F435Ueq7Mq3aHkE31UDaPndpn2WQsKf45efbe33rvlyqG8rd9ObU5GZ0NjHDhnaVs3eC3cuec85s3Sf9Tugt/Hz6cVjNJH733bn3b+Fnqt9/Mez+RJO/9ky9GVWJf8LOSfWz7ubHPhYqaRsyD934YjrtUtV6M5fksvPcj/VkmsGmQ2nEI19h7Mt/4N70MdTAwelk26GXZetjyWFfpeg/PqtYbWn/5lomfDxL3T433SfYFddvDl6nhxhfb+WLYM/bljhkk7p9G7ot9uc9CLyVmmLj/NvFvy2M7qTPzMGq48M4xPasYgl1WeMxeK119fKFb6riDPY+xdM7t3vDPsS0LBlNd/7sKx7pU/LkOE9v/Dgnv/cI596jXbf3knLus+N61VqMCY5Xn5nd+LdQpRqrvwjuHmqmYe3Hspe5VVs8uj3zs1gg1pVhP9EFSfyuMFoqH21AnMku3UYGxp76aGxYPivcE5tpzNmLFY1uvh3pShbstqRrElaQ74z6GIjDaYZXn816W/dLhpyL3Ov5v2lHiFOA9RIPIOXceCalUYLThAj+pUI55sV0Y4ThGUfzCOTeo8b1+N60KjFCnGEuabi0+G2n/wHhU8bdKpoe0rYFSX6KBXhfwUjM7m7RWYqn4adbEl1zQJhGQa8cc4RiqhRfEqaoVoyThDy6PlZjiHJa4p+YTpGxeeGd6YBObaJ64/8V8hPBbNjVHoUmBMU/cP4lNZXfOnYep6GVzXoaHN+u3kxhebXwPo5dlNypGP3ZV0icqPgCWivsp/AW0qeIrYj855+YqXq91WMRes0dfcfXoG7tV0ebtAuWZihXAU/0Jh5twu5Ak59zUez/cfNCO2bY/VX6aE6uZnTnnhmW9nS5obGD0sqyv4gNiqvav8vwp9EL+W7LZg4zX0mg7Xyw3/6H4h/uTdr+u46M36gDh+YwVD8EzFYvaUgvbvjjnFusJXsEwse1jmPyVFHo0sVPgGxnWrbRZ405JwunHVNLfqvhHl8OpRWzW4rOkr6s8759CWKyFWZyxKc27zJr4mzJ84csuQFTFMHG/pVeV2ua6ZHJYJzQqMEIPYanDKtfjrf//Iemyo3UKi4Hiy7NTZtvd9yYJbatSr3qW9HWzdxF6CKlT17lhn2Wh0ulaRqMCQ0X3+aDp3KEHMVPR0/i4eYHgUxTWbdxI+qry3sYvSZ+bHBZroef0UcX7nLpC/KOKWkQ/0ltKnXI8W+o2YdQl9VoOdz2+zdr6l8/4C2V7il1mr+3zB0KPYXMuyfJUpmq/t8YWPfE2wm/Hed3tOCZ/itfWrEnTTkkANBiBAcCMwABg1rYaxrOkCQVPoB5tCoyZilmaJztECtStDYFxr2Ldx7zuhgCnrsmB0dVl50BrNTUwfqioVXD6ATRI0wLjFJadA63VqKnhAJqNeRgAzAgMAGYEBgAzAgOAGYEBwIzAAGBGYAAwIzAAmBEYAMwIDABmBAYAMwIDgBmBAcCMwABgRmAAMCMwAJgRGADMCAwAZgQGADMCA4AZgQHAjMAAYEZgADAjMACYERgAzAgMAGYEBgAzAgOAGYEBwIzAAGBGYAAwIzAAmBEYAMwIDABmBAYAMwIDgBmBAcCMwABgRmAAMCMwAJgRGADMCAwAZgQGADMCA4AZgQHAjMAAYEZgADD7P+Vz8W36xmSRAAAAAElFTkSuQmCC";
+
+    /// <summary>
+    /// Each call decodes the data again and returns a new Bitmap. The caller owns that bitmap and
+    /// is responsible for disposing it.
+    /// </summary>
+    public static Bitmap Create()
+    {
+        var bytes = Convert.FromBase64String(PngBase64);
+        // The memory stream is not disposed here, so the bitmap may keep reading from it for as
+        // long as the bitmap lives.
+        return new Bitmap(new MemoryStream(bytes));
+    }
+}
