@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using DaldaRen.RhinoAgent.Cloud;
 using DaldaRen.RhinoAgent.Core;
-using DaldaRen.RhinoAgent.Geometry;
 using DaldaRen.RhinoAgent.Import;
 using DaldaRen.RhinoAgent.Localization;
 using Rhino;

@@ -15,7 +15,7 @@ internal sealed partial class AgentWindow : Form
     private static readonly Color AccentSoftColor = Color.FromArgb(238, 231, 255, 255);
     private static readonly Color InkColor = Color.FromArgb(34, 25, 50, 255);
     private static readonly Color MutedColor = Color.FromArgb(116, 102, 143, 255);
-    private static readonly (string DisplayName, string RequestValue)[] TextToImageModels =
+    private static readonly (string Label, string Id)[] TextToImageModels =
     [
         ("GPT Image 2.5 Sunburst", "gpt image 2.5 sunburst"),
         ("GPT Image 2.5 Flare", "gpt image 2.5 flare"),

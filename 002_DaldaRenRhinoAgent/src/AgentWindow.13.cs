@@ -64,19 +64,19 @@ internal sealed partial class AgentWindow : Form
 
     private static void FitContentWidth(Scrollable scroll, Panel contentPanel)
     {
-        void SyncWidth()
-        {
-            var width = scroll.ClientSize.Width;
-            // Widths of 0 occur before layout and are skipped. Assigning only when the width
-            // differs avoids a redundant resize.
-            if (width > 0 && contentPanel.Width != width)
-            {
-                contentPanel.Width = width;
-            }
-        }
+        scroll.SizeChanged += (_, _) => SetScrollableContentWidth(scroll, contentPanel);
+        scroll.Shown += (_, _) => SetScrollableContentWidth(scroll, contentPanel);
+    }
 
-        scroll.SizeChanged += (_, _) => SyncWidth();
-        scroll.Shown += (_, _) => SyncWidth();
+    private static void SetScrollableContentWidth(Scrollable scroll, Panel contentPanel)
+    {
+        var width = scroll.ClientSize.Width;
+        // Widths of 0 occur before layout and are skipped. Assigning only when the width
+        // differs avoids a redundant resize.
+        if (width > 0 && contentPanel.Width != width)
+        {
+            contentPanel.Width = width;
+        }
     }
 
     private async Task<ImportDestination> WaitForImportDestinationAsync(Button currentDocumentButton, Button newDocumentButton, Button cancelButton, CancellationToken cancellationToken)
@@ -213,6 +213,8 @@ internal sealed partial class AgentWindow : Form
         }
 
         public RhinoPendingAction? NextAction { get; private set; }
+
+        public string Text => _continuationText;
 
         public void Handle(AgentStreamEvent streamEvent)
         {

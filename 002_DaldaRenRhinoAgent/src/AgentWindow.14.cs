@@ -354,9 +354,7 @@ namespace DaldaRen.RhinoAgent
             if (completed && producesAgentDocument)
                 payload = new Dictionary<string, object?> { ["document"] = CreateAgentDocument(originalDocument) };
             SetAgentStatus("Returning Rhino result to Agent…");
-            RhinoPendingAction? nextAction = null;
-            string? continuationMessage = null;
-            var continuationText = string.Empty;
+            var continuation = new AgentContinuationStream(this, cancellationToken);
             try
             {
                 // The continuation is streamed back. The event handler may set a follow-up action
@@ -370,12 +368,7 @@ namespace DaldaRen.RhinoAgent
                     originalDocument.RuntimeSerialNumber,
                     resultObjectIds,
                     payload,
-                    streamEvent => HandleAgentStreamEvent(
-                        streamEvent,
-                        cancellationToken,
-                        ref nextAction,
-                        ref continuationMessage,
-                        ref continuationText),
+                    continuation.Handle,
                     cancellationToken);
             }
             catch (OperationCanceledException)
@@ -390,17 +383,17 @@ namespace DaldaRen.RhinoAgent
                 SetAgentStatus("Rhino action complete · Conversation sync is temporarily unavailable");
                 return completed;
             }
-            if (LooksLike3DSettingsQuestion(continuationText))
+            if (LooksLike3DSettingsQuestion(continuation.Text))
                 AddAgent3DSettingsChoices();
-            else if (LooksLikeImageModelQuestion(continuationText))
+            else if (LooksLikeImageModelQuestion(continuation.Text))
                 AddAgentImageModelChoices();
             _agentStatusLabel.Text = completed
                 ? "Rhino action complete"
                 : approved ? "Rhino action failed" : "Rhino action declined";
             // Follow-up actions run one after another. Only this action's result is returned, not
             // the results of the chained actions.
-            if (nextAction is not null)
-                await ResolvePendingAgentActionAsync(nextAction, cancellationToken, continuationDepth + 1);
+            if (continuation.NextAction is not null)
+                await ResolvePendingAgentActionAsync(continuation.NextAction, cancellationToken, continuationDepth + 1);
             return completed;
         }
     }

@@ -13,7 +13,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input.Custom;
 using Rhino.Runtime;
-using CoreSelectionPoint = DaldaRen.RhinoAgent.Core.SelectionPoint;
 using Drawing = Eto.Drawing;
 using Image = Eto.Drawing.Image;
 

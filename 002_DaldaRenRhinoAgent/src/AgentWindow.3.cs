@@ -45,6 +45,27 @@ internal sealed partial class AgentWindow : Form
         items.Rows.Add(FullWidth(new Label { Text = "Create with AI, directly inside Rhino", TextAlignment = TextAlignment.Center, TextColor = MutedColor }));
 
         Label Section(string text) => new() { Text = text, Font = new Font(SystemFont.Bold, 12), TextColor = InkColor };
+        // A card opens its page in the page host; the primary cards carry the accent button.
+        Control HomeCard(string title, string subtitle, string glyph, int pageIndex, bool enabled, bool primary)
+        {
+            var open = new Button { Text = title, Enabled = enabled };
+            if (primary) StylePrimary(open);
+            else StyleSecondary(open);
+            open.Click += (_, _) => pageHost.Content = pages[pageIndex];
+            return new RoundedSurface(SurfaceColor, 16, new Padding(12, 10))
+            {
+                Content = new TableLayout
+                {
+                    Spacing = new Size(0, 6),
+                    Rows =
+                    {
+                        FullWidth(new Label { Text = glyph, Tag = "no-localize", Font = new Font(SystemFont.Bold, 16), TextColor = AccentColor }),
+                        FullWidth(new Label { Text = subtitle, TextColor = MutedColor }),
+                        FullWidth(open)
+                    }
+                }
+            };
+        }
         var content = new TableLayout { Spacing = new Size(12, 9) };
         content.Rows.Add(FullWidth(items));
         content.Rows.Add(FullWidth(Section("Create images")));
@@ -147,18 +168,18 @@ internal sealed partial class AgentWindow : Form
         // the same handlers again and sending duplicate requests.
         if (_agentPage != null) return _agentPage;
         var attachButton = new IconActionButton("＋");
-        attachButton.Click += async (_, _) => await CaptureAgentViewportAsync();
+        attachButton.Click += async (_, _) => await CaptureAgentViewAsync();
         attachButton.ToolTip = "Attach the current Rhino view";
         StylePrimary(_agentPlaceButton);
         StyleSecondary(_agentSaveButton);
         StylePrimary(_agentImportModelButton);
         // The send call is not awaited, so this handler returns right away. The Enter key path
         // uses the same call.
-        _agentSendButton.Click += (_, _) => _ = SendAgentRequestAsync();
+        _agentSendButton.Click += (_, _) => _ = SendAgentMessageAsync();
         _agentCancelButton.Click += (_, _) => CancelAgentRequest();
-        _agentPlaceButton.Click += (_, _) => PlaceAgentArtifactInRhino();
-        _agentSaveButton.Click += async (_, _) => await SaveAgentArtifactAsync();
-        _agentImportModelButton.Click += async (_, _) => await ImportAgentModelAsync();
+        _agentPlaceButton.Click += (_, _) => _ = RunAgentPlacementAsync(PlaceAgentImageAsync);
+        _agentSaveButton.Click += (_, _) => RunSafely(SaveAgentImage);
+        _agentImportModelButton.Click += ImportAgentModelFromButton;
         _agentPrompt.TextChanged += (_, _) => UpdateAgentActionState();
         _agentPrompt.KeyDown += (_, e) =>
         {
@@ -169,13 +190,13 @@ internal sealed partial class AgentWindow : Form
             // This marks the key as handled so the Enter that triggered the send does not also add
             // a newline to the prompt.
             e.Handled = true;
-            _ = SendAgentRequestAsync();
+            _ = SendAgentMessageAsync();
         };
         _agentNewSessionButton.Click += (_, _) => StartNewAgentSession();
         _agentRefreshSessionsButton.Click += async (_, _) => await RefreshAgentSessionsAsync();
         // The restore runs without being awaited. Changing the selection again can start another
         // restore before the first one finishes.
-        _agentSessionPicker.SelectedIndexChanged += (_, _) => _ = RestoreSelectedAgentSessionAsync();
+        _agentSessionPicker.SelectedIndexChanged += (_, _) => _ = LoadSelectedAgentSessionAsync();
         StyleSecondary(_agentNewSessionButton);
         StyleSecondary(_agentRefreshSessionsButton);
         StyleSecondary(_agentCancelButton);
@@ -301,6 +322,19 @@ internal sealed partial class AgentWindow : Form
         }
         return _agentPage;
     }
+
+    private Control AgentSuggestion(string text)
+    {
+        var button = new Button { Text = text, Height = 36, BackgroundColor = SurfaceColor, TextColor = InkColor };
+        button.Click += CreateAgentSuggestionHandler(text);
+        return button;
+    }
+
+    private void CancelAgentRequest() => _agentCancellation?.Cancel();
+
+    // Posted, so the scroll happens after layout has measured the newest message.
+    private void ScrollChatToBottomSoon() =>
+        Application.Instance.AsyncInvoke(() => _chatScroll.ScrollPosition = new Point(0, int.MaxValue));
 
     private void PrepareAgentPage()
     {

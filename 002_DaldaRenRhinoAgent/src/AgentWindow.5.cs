@@ -272,7 +272,7 @@ internal sealed partial class AgentWindow : Form
         _agentImageModel.Items.Clear();
         _agentImageModel.Items.Add(PluginLocalization.Translate("Ask each time"));
         foreach (var model in TextToImageModels)
-            _agentImageModel.Items.Add(PluginLocalization.Translate(model.Display));
+            _agentImageModel.Items.Add(PluginLocalization.Translate(model.Label));
         // The upper bound is TextToImageModels.Length, not Length - 1, because index 0 is the
         // extra "Ask each time" entry; model i sits at index i + 1.
         _agentImageModel.SelectedIndex = Math.Min(selected, TextToImageModels.Length);

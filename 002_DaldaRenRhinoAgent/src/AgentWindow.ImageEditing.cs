@@ -1,7 +1,6 @@
 using Eto.Forms;
 using Eto.Drawing;
 using DaldaRen.RhinoAgent.Cloud;
-using DaldaRen.RhinoAgent.Geometry;
 using DaldaRen.RhinoAgent.Localization;
 using Rhino;
 using Rhino.FileIO;
@@ -45,7 +44,7 @@ internal sealed partial class AgentWindow
         try
         {
             if (!await ConfirmGenerationAsync(
-                    "Text to Image", model.Title,
+                    "Text to Image", model.Label,
                     $"{count} result(s) · {ratio}\n{SummarizePrompt(prompt)}",
                     _textImagePrice.Text))
             {

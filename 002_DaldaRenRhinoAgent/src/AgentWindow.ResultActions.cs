@@ -3,7 +3,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.Geometry;
 using DaldaRen.RhinoAgent.Cloud;
-using DaldaRen.RhinoAgent.Geometry;
 using DaldaRen.RhinoAgent.Import;
 using DaldaRen.RhinoAgent.Localization;
 

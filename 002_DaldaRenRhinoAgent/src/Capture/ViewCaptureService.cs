@@ -25,7 +25,7 @@ internal static class ViewCaptureService
         // A null result becomes an exception, so callers never receive an empty capture.
         using var systemBitmap = capture.CaptureToBitmap(activeView) ?? throw new InvalidOperationException("Rhino could not capture the active view.");
         using var stream = new MemoryStream();
-        systemBitmap.Save(stream, ImageFormat.Png);
+        systemBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
         var bytes = stream.ToArray();
 
         // The PNG is decoded into a separate Eto bitmap from its own stream, so the preview stays
