@@ -9,12 +9,12 @@ namespace DaldaRen.RhinoAgent;
 
 internal sealed partial class AgentWindow : Form
 {
-    private static readonly Color CanvasColor = Color.FromArgb(247, 245, 255, 255);
-    private static readonly Color SurfaceColor = Colors.White;
-    private static readonly Color AccentColor = Color.FromArgb(124, 58, 237, 255);
-    private static readonly Color AccentSoftColor = Color.FromArgb(238, 231, 255, 255);
-    private static readonly Color InkColor = Color.FromArgb(34, 25, 50, 255);
-    private static readonly Color MutedColor = Color.FromArgb(116, 102, 143, 255);
+    internal static readonly Color CanvasColor = Color.FromArgb(247, 245, 255, 255);
+    internal static readonly Color SurfaceColor = Colors.White;
+    internal static readonly Color AccentColor = Color.FromArgb(124, 58, 237, 255);
+    internal static readonly Color AccentSoftColor = Color.FromArgb(238, 231, 255, 255);
+    internal static readonly Color InkColor = Color.FromArgb(34, 25, 50, 255);
+    internal static readonly Color MutedColor = Color.FromArgb(116, 102, 143, 255);
     private static readonly (string Label, string Id)[] TextToImageModels =
     [
         ("GPT Image 2.5 Sunburst", "gpt image 2.5 sunburst"),

@@ -32,9 +32,9 @@ internal sealed class AssistantOrb : Drawable
         var center = new PointF(Width / 2f, Height / 2f);
         // A soft halo, then the orb itself shading from lilac at the top left to the accent.
         var halo = Math.Min(Height, Diameter + 12);
-        graphics.FillEllipse(ControlColors.AccentSoft, center.X - halo / 2f, center.Y - halo / 2f, halo, halo);
+        graphics.FillEllipse(AgentWindow.AccentSoftColor, center.X - halo / 2f, center.Y - halo / 2f, halo, halo);
         var orb = new RectangleF(center.X - Diameter / 2f, center.Y - Diameter / 2f, Diameter, Diameter);
-        using (var brush = new LinearGradientBrush(Color.FromArgb(196, 170, 255, 255), ControlColors.Accent, orb.TopLeft, orb.BottomRight))
+        using (var brush = new LinearGradientBrush(Color.FromArgb(196, 170, 255, 255), AgentWindow.AccentColor, orb.TopLeft, orb.BottomRight))
             graphics.FillEllipse(brush, orb);
         using var sparkle = new GraphicsPath();
         sparkle.AddLines(SparklePoints(center, Diameter * 0.3f));

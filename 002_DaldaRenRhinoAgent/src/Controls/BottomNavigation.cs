@@ -63,8 +63,8 @@ internal sealed class BottomNavigation : Drawable, ILocalizedControl
     {
         for (var i = 0; i < _tabs.Length; i++)
         {
-            _tabs[i].BackgroundColor = i == selected ? ControlColors.AccentSoft : ControlColors.Surface;
-            _tabs[i].TextColor = i == selected ? ControlColors.Accent : ControlColors.Muted;
+            _tabs[i].BackgroundColor = i == selected ? AgentWindow.AccentSoftColor : AgentWindow.SurfaceColor;
+            _tabs[i].TextColor = i == selected ? AgentWindow.AccentColor : AgentWindow.MutedColor;
         }
     }
 }

@@ -5,7 +5,8 @@ namespace DaldaRen.RhinoAgent;
 
 /// <summary>
 /// A small square button showing a single glyph. Primary buttons use the accent colour, others the
-/// soft accent. It is tagged "no-localize" because a glyph is not text to translate.
+/// soft accent. A glyph has no translation, so localization leaves it as it is and translates
+/// only the tooltip.
 /// </summary>
 internal sealed class IconActionButton : Button
 {
@@ -14,11 +15,10 @@ internal sealed class IconActionButton : Button
     public IconActionButton(string glyph, bool primary = false)
     {
         Text = glyph;
-        Tag = "no-localize";
         MinimumSize = new Size(Side, Side);
         Width = Side;
         Height = Side;
-        BackgroundColor = primary ? ControlColors.Accent : ControlColors.AccentSoft;
-        TextColor = primary ? Colors.White : ControlColors.Ink;
+        BackgroundColor = primary ? AgentWindow.AccentColor : AgentWindow.AccentSoftColor;
+        TextColor = primary ? Colors.White : AgentWindow.InkColor;
     }
 }

@@ -147,7 +147,7 @@ internal sealed class RegionSelectionView : Drawable
         if (_selection.Width <= 0 || _selection.Height <= 0) return;
         var marked = ImageToView(_selection, _imageSize, area);
         e.Graphics.FillRectangle(Color.FromArgb(124, 58, 237, 60), marked);
-        using var pen = new Pen(ControlColors.Accent, 2);
+        using var pen = new Pen(AgentWindow.AccentColor, 2);
         e.Graphics.DrawRectangle(pen, marked);
     }
 

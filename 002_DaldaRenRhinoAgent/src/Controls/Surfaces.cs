@@ -14,7 +14,7 @@ internal sealed class GradientSurface : Drawable
     public GradientSurface()
     {
         // Shown where a platform paints the background colour but not the gradient.
-        BackgroundColor = ControlColors.Canvas;
+        BackgroundColor = AgentWindow.CanvasColor;
     }
 
     protected override void OnSizeChanged(EventArgs e)
