@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Diagnostics;
+using System.Net.Http.Headers;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using Rhino;
 
@@ -188,3 +190,186 @@ internal sealed record RhinoRegionRenderResult(
     string Url,
     string PreviewUrl,
     bool? AssetSaved = null);
+
+/// <summary>
+/// Client of the Rhino Agent service; the account token is passed per call as a bearer token.
+/// Agent replies are server-sent events ("event: type", "data: JSON object", blank line) handed to
+/// onEvent in order as they arrive, on a thread-pool thread; an exception thrown by onEvent ends
+/// the call with that exception. Event types: "text-delta" {text}; "tool-call-start" {toolCallId,
+/// toolName}; "tool-call" {toolCallId, toolName, requiresApproval, input}; "tool-result"
+/// {toolCallId, toolName, artifacts: [artifact], material?}; "rhino-action" (a pending plug-in
+/// action: {actionId, action, title, runId, toolCallId, toolName, requiresApproval, artifact?,
+/// material?, document}); "error" {message}; "finish" {runId, sessionId}.
+/// </summary>
+internal sealed class RhinoAgentClient : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
+
+    /// <summary>False when the service does not answer healthy within five seconds.</summary>
+    public async Task<bool> IsHealthyAsync()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        try
+        {
+            using var response = await _http.GetAsync(Url("/health"), timeout.Token);
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException)
+        {
+            return false;
+        }
+    }
+
+    public async Task<byte[]> DownloadAsync(string url, CancellationToken cancellationToken = default)
+    {
+        using var response = await _http.GetAsync(Absolute(url), cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken);
+    }
+
+    /// <summary>Streams the file to destinationPath; a failed download leaves no partial file.</summary>
+    public async Task DownloadModelAsync(string url, string destinationPath, CancellationToken cancellationToken = default)
+    {
+        using var response = await _http.GetAsync(Absolute(url), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        try
+        {
+            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+            await using var destination = File.Create(destinationPath);
+            await source.CopyToAsync(destination, cancellationToken);
+        }
+        catch
+        {
+            try { File.Delete(destinationPath); } catch (IOException) { }
+            throw;
+        }
+    }
+
+    public Task<RhinoAssetDownload> ResolveAssetDownloadAsync(string token, string recordId, CancellationToken cancellationToken = default) =>
+        SendAsync<RhinoAssetDownload>(HttpMethod.Get, $"/assets/{Uri.EscapeDataString(recordId)}/download", token, null, cancellationToken);
+
+    public async Task<IReadOnlyList<RhinoGenerationAsset>> ListAssetsAsync(string token, CancellationToken cancellationToken = default) =>
+        await SendAsync<RhinoGenerationAsset[]>(HttpMethod.Get, "/assets", token, null, cancellationToken);
+
+    public Task DeleteAssetAsync(string token, string recordId, CancellationToken cancellationToken = default) =>
+        SendAsync<JsonElement>(HttpMethod.Delete, $"/assets/{Uri.EscapeDataString(recordId)}", token, null, cancellationToken);
+
+    public Task RegisterAssetAsync(string token, string assetKey, string kind, string url, string mimeType, string fileName, string format,
+        string feature, string title, string taskId, string? previewUrl, CancellationToken cancellationToken = default) =>
+        SendAsync<JsonElement>(HttpMethod.Post, "/assets", token,
+            new { assetKey, kind, url, mimeType, fileName, format, feature, title, taskId, previewUrl }, cancellationToken);
+
+    public async Task<IReadOnlyList<RhinoAgentSession>> ListSessionsAsync(string token, CancellationToken cancellationToken = default) =>
+        await SendAsync<RhinoAgentSession[]>(HttpMethod.Get, "/sessions", token, null, cancellationToken);
+
+    public async Task<IReadOnlyList<RhinoAgentMessage>> GetMessagesAsync(string token, string sessionId, CancellationToken cancellationToken = default) =>
+        await SendAsync<RhinoAgentMessage[]>(HttpMethod.Get, $"/sessions/{Uri.EscapeDataString(sessionId)}/messages", token, null, cancellationToken);
+
+    public Task<RhinoAgentSession> CreateSessionAsync(string token, string title, CancellationToken cancellationToken = default) =>
+        SendAsync<RhinoAgentSession>(HttpMethod.Post, "/sessions", token, new { title }, cancellationToken);
+
+    /// <summary>Sends a message to the agent and hands the streamed reply to onEvent.</summary>
+    public Task StreamAsync(string token, string sessionId, string prompt, string? attachmentUrl, RhinoAgentDocument document, string culture,
+        string? imageModelId, Action<AgentStreamEvent> onEvent, CancellationToken cancellationToken = default) =>
+        ReadEventsAsync($"/sessions/{Uri.EscapeDataString(sessionId)}/stream", token,
+            new { prompt, attachmentUrl, document, culture, imageModelId }, onEvent, cancellationToken);
+
+    /// <summary>Reports the outcome of a pending plug-in action; the agent's continuation is streamed to onEvent.</summary>
+    public Task ResumeActionAsync(string? token, string actionId, bool approved, bool completed, string message, uint runtimeSerialNumber,
+        IReadOnlyList<string>? resultObjectIds, IReadOnlyDictionary<string, object?>? payload, Action<AgentStreamEvent> onEvent,
+        CancellationToken cancellationToken = default) =>
+        ReadEventsAsync($"/actions/{Uri.EscapeDataString(actionId)}/resume",
+            string.IsNullOrWhiteSpace(token) ? throw new InvalidOperationException("Sign in to DaldaRen first.") : token,
+            new { approved, completed, message, runtimeSerialNumber, resultObjectIds, payload }, onEvent, cancellationToken);
+
+    public Task<RhinoRegionRenderResult> RegionRenderAsync(string token, string sourceUrl, string maskPngBase64, string sourcePngBase64,
+        string prompt, CancellationToken cancellationToken = default) =>
+        SendAsync<RhinoRegionRenderResult>(HttpMethod.Post, "/images/region", token,
+            new { sourceUrl, maskPngBase64, sourcePngBase64, prompt }, cancellationToken);
+
+    public Task<RhinoUpscaleResult> UpscaleAsync(string token, string sourceUrl, string prompt, string creativity, string resolution,
+        CancellationToken cancellationToken = default) =>
+        SendAsync<RhinoUpscaleResult>(HttpMethod.Post, "/images/upscale", token, new { sourceUrl, prompt, creativity, resolution }, cancellationToken);
+
+    public Task<RhinoTextImageResult> GenerateTextImagesAsync(string token, string prompt, string negativePrompt, string ratio, string modelId,
+        int count, CancellationToken cancellationToken = default) =>
+        SendAsync<RhinoTextImageResult>(HttpMethod.Post, "/images/text", token,
+            new { prompt, negativePrompt, ratio, modelId, count }, cancellationToken);
+
+    /// <summary>The generated results an event carries (its "artifacts" array), none for other events.</summary>
+    public static IReadOnlyList<RhinoAgentArtifact> ArtifactsFrom(AgentStreamEvent streamEvent) =>
+        streamEvent.Payload.TryGetProperty("artifacts", out var artifacts) && artifacts.ValueKind == JsonValueKind.Array
+            ? artifacts.Deserialize<RhinoAgentArtifact[]>(Json) ?? []
+            : [];
+
+    /// <summary>The plug-in action a "rhino-action" event requests, null for other events.</summary>
+    public static RhinoPendingAction? PendingActionFrom(AgentStreamEvent streamEvent) =>
+        streamEvent.Type == "rhino-action"
+            ? streamEvent.Payload.Deserialize<RhinoPendingAction>(Json) is { } action ? action with { Destination = null } : null
+            : null;
+
+    public void Dispose() => _http.Dispose();
+
+    private static string Url(string path) => PluginEnvironment.Current.RhinoAgentBaseUrl + path;
+
+    private static Uri Absolute(string url) => new(new Uri(PluginEnvironment.Current.RhinoAgentBaseUrl + "/"), url);
+
+    private static HttpRequestMessage Request(HttpMethod method, string path, string token, object? body)
+    {
+        var request = new HttpRequestMessage(method, Url(path));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body is not null)
+            request.Content = new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
+        return request;
+    }
+
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, string token, object? body, CancellationToken cancellationToken)
+    {
+        using var request = Request(method, path, token, body);
+        using var response = await _http.SendAsync(request, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
+            return default!;
+        return await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken)
+            ?? throw new InvalidOperationException("Rhino Agent returned an empty answer.");
+    }
+
+    private async Task ReadEventsAsync(string path, string token, object body, Action<AgentStreamEvent> onEvent, CancellationToken cancellationToken)
+    {
+        using var request = Request(HttpMethod.Post, path, token, body);
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
+        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false), Encoding.UTF8);
+        string? type = null;
+        var data = new StringBuilder();
+        while (true)
+        {
+            var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
+            if (string.IsNullOrEmpty(line))
+            {
+                // A blank line (or the end of the stream) completes the event collected so far.
+                if (type is not null || data.Length > 0)
+                    onEvent(AgentStreamEvent.FromData(type ?? "message", data.ToString()));
+                type = null;
+                data.Clear();
+                if (line is null) return;
+                continue;
+            }
+            if (line.StartsWith(':')) continue;
+            var colon = line.IndexOf(':');
+            var field = colon < 0 ? line : line[..colon];
+            var value = colon < 0 ? string.Empty : line[(colon + 1)..];
+            if (value.StartsWith(' ')) value = value[1..];
+            if (field == "event") type = value;
+            else if (field == "data") data.Append(data.Length > 0 ? "\n" : string.Empty).Append(value);
+        }
+    }
+
+    private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException(await TestEnvironmentSession.ErrorMessageAsync(response, "Rhino Agent", cancellationToken));
+    }
+}

@@ -10,6 +10,6 @@ internal sealed record RhinoGeneratedMediaResult(
     int? Width,
     int? Height,
     bool? AssetSaved = null,
-    string MimeType = null,
-    string FileName = null,
-    string Format = null);
+    string? MimeType = null,
+    string? FileName = null,
+    string? Format = null);
