@@ -42,15 +42,8 @@ internal sealed class TestEnvironmentSession : IDisposable
 
     public string? SignedInEmail => IsAuthenticated ? _email : null;
 
-    /// <summary>The deployment environment, e.g. "Development".</summary>
-    public string EnvironmentLabel
-    {
-        get
-        {
-            try { return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(PluginEnvironment.Current.DeploymentEnvironment); }
-            catch (InvalidOperationException) { return "Not configured"; }
-        }
-    }
+    /// <summary>The deployment environment, e.g. "development".</summary>
+    public string EnvironmentLabel => PluginEnvironment.Current.DeploymentEnvironment;
 
     public async Task LoginWithEmailAsync(string email, string password, CancellationToken cancellationToken)
     {
