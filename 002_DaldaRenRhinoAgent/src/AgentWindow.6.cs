@@ -20,7 +20,6 @@ namespace DaldaRen.RhinoAgent {
    StyleSecondary(_meRefreshButton);RefreshEnvironmentLabels();
    _signInForm.Content=new TableLayout{Spacing=new Size(0,6),Rows={
     FullWidth(new Label{Text="Sign in to DaldaRen",Font=new Font(SystemFont.Bold,13),TextColor=InkColor}),
-    FullWidth(_accountStatusLabel),
     FullWidth(new Label{Text="Email",TextColor=InkColor}),
     FullWidth(_emailInput),
     FullWidth(new Label{Text="Password",TextColor=InkColor}),
@@ -47,6 +46,8 @@ namespace DaldaRen.RhinoAgent {
      FullWidth(_meAgentLabel),FullWidth(_meEnvironmentLabel),FullWidth(_meVersionLabel),
      FullWidth(new Label{Text="Conversation history is stored by the Agent service.",Wrap=WrapMode.Word,TextColor=MutedColor}),
      FullWidth(new TableLayout{Rows={new TableRow(_meRefreshButton,new TableCell{ScaleWidth=true})}})}}}),
+    // The account status stays outside the sign-in form, which is hidden while signed in.
+    FullWidth(_accountStatusLabel),
     FullWidth(_signInForm),
     FullWidth(new TableLayout{Rows={new TableRow(_signOutButton,new TableCell{ScaleWidth=true})}}),new TableRow{ScaleHeight=true}}})};}
  static Drawable CreatePage(Control content)=>new GradientSurface{Padding=new Padding(16),Content=content};
