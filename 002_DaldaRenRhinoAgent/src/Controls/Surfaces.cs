@@ -37,7 +37,7 @@ internal sealed class GradientSurface : Drawable
 /// A rounded card behind its content, with an optional one-pixel border and a soft shadow
 /// below it.
 /// </summary>
-internal sealed class RoundedSurface : Drawable
+internal class RoundedSurface : Drawable
 {
     private readonly Color _fill;
     private readonly float _radius;
@@ -98,26 +98,5 @@ internal sealed class RoundedSurface : Drawable
 /// A translucent white rounded card with a faint violet edge, used to group content on the
 /// gradient pages.
 /// </summary>
-internal sealed class FrostedSurface : Drawable
-{
-    private static readonly Color Fill = Color.FromArgb(255, 255, 255, 200);
-    private static readonly Color Edge = Color.FromArgb(226, 216, 250, 255);
-    private static readonly Color Shadow = Color.FromArgb(91, 33, 182, 14);
-
-    public FrostedSurface(Padding padding)
-    {
-        Padding = padding;
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        if (Loaded) Invalidate();
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        base.OnPaint(e);
-        RoundedSurface.PaintCard(e.Graphics, new SizeF(Width, Height), Fill, 16, Edge, Shadow);
-    }
-}
+internal sealed class FrostedSurface(Padding padding) : RoundedSurface(
+    Color.FromArgb(255, 255, 255, 200), 16, padding, Color.FromArgb(226, 216, 250, 255), Color.FromArgb(91, 33, 182, 14));
