@@ -172,13 +172,16 @@ public sealed class DaldaRenServicesHost : IAsyncDisposable
             var account = Account(context);
             var bytes = (byte[])context.Items["body"]!;
             if (bytes.Length == 0) throw new ServiceException(400, "The upload is empty.");
-            var (width, height) = Media.Size(bytes);
             var name = Path.GetFileName(fileName ?? string.Empty);
             if (name.Length == 0) name = $"rhino-capture-{_state.Now:yyyyMMdd-HHmmss}.png";
+            // Other files (e.g. a zipped model package) are hosted as they are, outside the image history.
+            if (!MimeType(name).StartsWith("image/", StringComparison.Ordinal))
+                return new { url = _state.Store(bytes, name, MimeType(name)).Url, width = (int?)null, height = (int?)null };
+            var (width, height) = Media.Size(bytes);
             var file = _state.Store(bytes, name, MimeType(name));
             _state.AddAsset(account, "image", file, Path.GetExtension(name).TrimStart('.').ToLowerInvariant(), "Rhino Capture",
                 fileName is null ? "Active view capture" : Path.GetFileNameWithoutExtension(name), file.Id);
-            return new { url = file.Url, width, height };
+            return new { url = file.Url, width = (int?)width, height = (int?)height };
         });
         api.MapPost("/generations", (HttpContext context, GenerationRequest body) => new { taskId = StartGeneration(Account(context), body).Id });
         api.MapGet("/generations/{taskId}", (HttpContext context, string taskId) =>
