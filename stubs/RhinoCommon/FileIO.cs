@@ -40,7 +40,8 @@ public sealed class FileWriteOptions : IDisposable
 public static class FileObj
 {
     /// <summary>Adds one mesh per "o"/"g" group that has "v x y z" lines (or one for the whole file).
-    /// False, with nothing added, when a vertex line is malformed or there are no vertices.</summary>
+    /// In import mode the added meshes become the selection. False, with nothing added, when a vertex
+    /// line is malformed or there are no vertices.</summary>
     public static bool Read(string filename, RhinoDoc doc, FileObjReadOptions options)
     {
         string[] lines;
@@ -62,7 +63,12 @@ public static class FileObj
             }
         }
         var meshes = groups.Where(group => group.Count > 0).ToArray();
-        foreach (var vertices in meshes) doc.Objects.Add(new Mesh(vertices));
+        if (options.ReadOptions.ImportMode && meshes.Length > 0) doc.Objects.UnselectAll();
+        foreach (var vertices in meshes)
+        {
+            var id = doc.Objects.Add(new Mesh(vertices));
+            if (options.ReadOptions.ImportMode) doc.Objects.Select(id);
+        }
         return meshes.Length > 0;
     }
 

@@ -179,15 +179,16 @@ public sealed class RhinoDoc
         _openUndoRecord?.Reverts.Add(revert);
     }
 
-    /// <summary>Reads a glTF binary (.glb) or an OBJ file; adds one mesh object per mesh in the file.
-    /// False, with nothing added, for a malformed or unsupported file.</summary>
+    /// <summary>Reads a glTF binary (.glb) or an OBJ file; adds one mesh object per mesh in the file,
+    /// and the added objects become the selection. False, with nothing added, for a malformed or unsupported file.</summary>
     public bool Import(string filePath)
     {
         if (System.IO.Path.GetExtension(filePath).Equals(".obj", StringComparison.OrdinalIgnoreCase))
             return FileObj.Read(filePath, this, new FileObjReadOptions(new FileReadOptions { ImportMode = true }));
         var boxes = GlbReader.ReadMeshBounds(filePath);
         if (boxes is null || boxes.Count == 0) return false;
-        foreach (var box in boxes) Objects.Add(Geometry.Mesh.CreateFromBox(box));
+        Objects.UnselectAll();
+        foreach (var box in boxes) Objects.Select(Objects.Add(Geometry.Mesh.CreateFromBox(box)));
         return true;
     }
 
