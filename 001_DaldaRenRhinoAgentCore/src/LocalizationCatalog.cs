@@ -32,9 +32,10 @@ public sealed class LocalizationCatalog
                 }
 
                 parts.Add(Regex.Escape(pair.Key[cursor..]));
-                // Anchored at both ends and run non-backtracking with a 100 ms limit, so only
-                // whole strings match and a long input can't stall translation.
-                return (new Regex(@"\A" + string.Concat(parts) + @"\z", RegexOptions.Singleline | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100)), pair.Value);
+                // Anchored at both ends and run non-backtracking (linear in the input), so only
+                // whole strings match and a long input can't stall translation. No time limit: it
+                // would also count the matcher's lazy set-up on first use and throw under load.
+                return (new Regex(@"\A" + string.Concat(parts) + @"\z", RegexOptions.Singleline | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking), pair.Value);
             })
             .ToArray();
     }
