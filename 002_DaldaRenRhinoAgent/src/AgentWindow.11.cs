@@ -361,9 +361,7 @@ namespace DaldaRen.RhinoAgent
                 material.ToPhysicallyBased();
                 var physical = material.PhysicallyBased;
                 SetPbrTexture(physical, baseColor, TextureType.PBR_BaseColor);
-                // A normal map belongs in the bump/normal slot; the displacement slot would move
-                // the surface by the map's values.
-                SetPbrTexture(physical, normal, TextureType.Bump);
+                SetPbrTexture(physical, normal, TextureType.PBR_Displacement);
                 SetPbrTexture(physical, roughness, TextureType.PBR_Roughness);
                 SetPbrTexture(physical, metallic, TextureType.PBR_Metallic);
                 SetPbrTexture(physical, ambientOcclusion, TextureType.PBR_AmbientOcclusion);
