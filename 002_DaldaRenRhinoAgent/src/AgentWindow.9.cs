@@ -274,7 +274,8 @@ internal sealed partial class AgentWindow : Form
                 return;
             foreach (Button option in _agent3DChoiceButtons)
                 option.Enabled = false;
-            _agentPrompt.Text = PluginLocalization.Translate("Generate 3D") + " · " + selection.ModelId;
+            _agentPrompt.Text = PluginLocalization.Translate("Generate 3D") + " · " + selection.ModelId + " · " + selection.TextureType
+                + " · Fast Mode " + (selection.IsParallel ? "On" : "Off");
             await SendAgentMessageAsync();
         };
 
