@@ -127,7 +127,8 @@ internal sealed partial class AgentWindow
     {
         if (_generation3DInProgress || !_testSession.IsAuthenticated || string.IsNullOrWhiteSpace(_testSession.Token)) return;
         var sourcePath = _sourceImagePath;
-        var sourceUrl = _sourceImageAssetUrl;
+        // Text to 3D has no source image; the image-to-3D source must not travel with its prompt.
+        var sourceUrl = prompt is null ? _sourceImageAssetUrl : null;
         if (prompt is null ? sourcePath is null && string.IsNullOrWhiteSpace(sourceUrl) : prompt.Length is 0 or > 1024) return;
         var settings = new Dictionary<string, string>
         {
