@@ -84,6 +84,8 @@ internal sealed class RhinoWindow : IDisposable
         WaitForLabel("Signed in as " + Email);
         if (credits == 0 && free3DUses == 0 && !member) return;
         TestServices.Host.Grant(Email, credits, free3DUses, member);
+        // Opening Me reloads the page in the background; its button is off until that ends.
+        WaitFor(() => Find<Button>(button => button.Text == "Refresh status").Enabled, "the Me page's reload");
         Click("Refresh status");
         WaitFor(() => !Shows("Credits · 0.0"), "the granted credits");
     }
