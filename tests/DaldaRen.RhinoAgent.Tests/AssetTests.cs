@@ -22,7 +22,7 @@ public class AssetTests
         var folder = Directory.CreateTempSubdirectory("daldaren-assets-").FullName;
 
         rhino.Tab("Assets");
-        rhino.WaitFor(() => rhino.Find<Button>(button => button.Text == "Refresh").Enabled, "the refresh on opening Assets");
+        rhino.WaitEnabled("Refresh");
         rhino.Click("Refresh");
         rhino.WaitForLabel("DaldaRen assets · 3");
         var list = rhino.Find<ListBox>();
@@ -40,7 +40,7 @@ public class AssetTests
         // Without membership the saved file is the watermarked preview, not the generated image.
         var saved = File.ReadAllBytes(Path.Combine(folder, "chair.png"));
         var fileName = rhino.Label("Text to Image · image").Split('\n')[^1];
-        using (var session = await SignInAsync(rhino.Email!))
+        using (var session = await CloudClientTests.SignInAsync(rhino.Email!, RhinoWindow.Password))
         using (var client = new RhinoAgentClient())
         {
             var original = (await client.ListAssetsAsync(session.Token!)).Single(asset => asset.FileName == fileName);
@@ -98,7 +98,7 @@ public class AssetTests
                 using var entry = archive.CreateEntry(name).Open();
                 entry.Write(bytes);
             }
-        using (var session = await SignInAsync(rhino.Email!))
+        using (var session = await CloudClientTests.SignInAsync(rhino.Email!, RhinoWindow.Password))
         using (var client = new RhinoAgentClient())
             await client.RegisterAssetAsync(session.Token!, "legacy-chair", "model3d", await session.Upload3DSourceAsync(zip, CancellationToken.None),
                 "application/zip", "legacy-chair.zip", "zip", "Image to 3D", "Legacy chair", "legacy-1", null);
@@ -131,13 +131,5 @@ public class AssetTests
     {
         bool Enabled(string text) => Headless.OnUi(() => rhino.Find<Button>(button => button.Text == text).Enabled);
         return (Enabled("Save"), Enabled("Place in Rhino"), Enabled("Import 3D"));
-    }
-
-    /// <summary>The same account through the plug-in's own client, as another device would sign in.</summary>
-    private static async Task<TestEnvironmentSession> SignInAsync(string email)
-    {
-        var session = new TestEnvironmentSession();
-        await session.LoginWithEmailAsync(email, RhinoWindow.Password, CancellationToken.None);
-        return session;
     }
 }

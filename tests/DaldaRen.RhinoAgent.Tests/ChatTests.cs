@@ -12,7 +12,7 @@ public class ChatTests
     [Fact]
     public void ChatStreamsRepliesMakesImagesAnd3DModelsAndRunsRhinoActions()
     {
-        using var rhino = RhinoWindow.Open(document => AddBox(document, select: false));
+        using var rhino = RhinoWindow.Open(document => RhinoWindow.AddBox(document));
         rhino.SignIn(credits: 200);
         rhino.Tab("Chat");
         rhino.TypeInto<TextBox>(IsPrompt, "Hello there");
@@ -99,7 +99,7 @@ public class ChatTests
     [Fact]
     public void MaterialActionIsDeclinedByTheUserAndRefusedWhenTheSelectionChanged()
     {
-        using var rhino = RhinoWindow.Open(document => AddBox(document, select: true));
+        using var rhino = RhinoWindow.Open(document => RhinoWindow.AddBox(document, select: true));
         rhino.SignIn(credits: 10);
         rhino.Tab("Chat");
         Headless.AnswerNextDialog("No");
@@ -142,12 +142,6 @@ public class ChatTests
     }
 
     private static bool IsPrompt(TextBox box) => box.PlaceholderText == "Write here…";
-
-    private static void AddBox(RhinoDoc document, bool select)
-    {
-        var id = document.Objects.Add(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 10, 10))));
-        if (select) document.Objects.Select(id);
-    }
 
     /// <summary>Sends with Enter; unless told not to, waits until the reply (and any Rhino action) has finished.</summary>
     private static void Send(RhinoWindow rhino, string prompt, bool wait = true)

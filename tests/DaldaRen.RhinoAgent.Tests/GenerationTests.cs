@@ -23,7 +23,7 @@ public class GenerationTests
         Headless.AnswerNextDialog("Yes");
         rhino.Click("Capture Current View");
         // The capture's flow ends (and Render turns on) after the asset list reloads.
-        WaitEnabled(rhino, "Render with DaldaRen");
+        rhino.WaitEnabled("Render with DaldaRen");
         Assert.True(rhino.Shows("Capture saved to DaldaRen assets and ready for AI Render"));
         var capture = PreviewPixel(rhino);
 
@@ -83,7 +83,7 @@ public class GenerationTests
 
         Headless.AnswerNextDialog("Yes");
         rhino.Click("Capture Rhino View");
-        WaitEnabled(rhino, "Generate 3D");
+        rhino.WaitEnabled("Generate 3D");
         Assert.True(rhino.Shows("Private asset · Rhino view from Test model"));
 
         rhino.Tab("Assets");
@@ -128,7 +128,7 @@ public class GenerationTests
         rhino.Click("Image to 3D");
         Headless.AnswerNextDialog("Yes");
         rhino.Click("Capture Rhino View");
-        WaitEnabled(rhino, "Generate 3D");
+        rhino.WaitEnabled("Generate 3D");
         rhino.Tab("Home");
         rhino.Click("Text to 3D");
         Assert.Equal("Estimated cost · 1 coin (Free 3D use · 2 remaining)", rhino.Label("Estimated cost"));
@@ -182,14 +182,11 @@ public class GenerationTests
         Assert.Equal(before, rhino.Document.Objects.Count);
     }
 
-    private static void WaitEnabled(RhinoWindow rhino, string button) =>
-        rhino.WaitFor(() => rhino.Find<Button>(item => item.Text == button).Enabled, $"\"{button}\" to turn on");
-
     private static void InHistory(RhinoWindow rhino, string entry)
     {
         rhino.Tab("Assets");
         // Opening the tab loads the list too; Refresh is off while it loads.
-        WaitEnabled(rhino, "Refresh");
+        rhino.WaitEnabled("Refresh");
         rhino.Click("Refresh");
         rhino.WaitFor(() => rhino.Find<ListBox>().Items.Any(item => item.Text.StartsWith(entry, StringComparison.Ordinal)), "the asset " + entry);
     }

@@ -53,7 +53,7 @@ public class ImageJobTests
     [Fact]
     public void RegionRenderingReplacesOnlyTheDraggedRectangle()
     {
-        using var rhino = RhinoWindow.Open(AddBox);
+        using var rhino = RhinoWindow.Open(document => RhinoWindow.AddBox(document));
         rhino.SignIn(credits: 10);
         rhino.Tab("Home");
         rhino.Click("Region Rendering");
@@ -88,7 +88,7 @@ public class ImageJobTests
     [Fact]
     public void UpscalerEnlargesAChosenImageThenSavesAndPlacesIt()
     {
-        using var rhino = RhinoWindow.Open(AddBox);
+        using var rhino = RhinoWindow.Open(document => RhinoWindow.AddBox(document));
         rhino.SignIn(credits: 10);
         rhino.Tab("Home");
         rhino.Click("Image Upscaler");
@@ -123,9 +123,6 @@ public class ImageJobTests
 
     private static readonly IEqualityComparer<Image32> PixelsComparer = EqualityComparer<Image32>.Create(
         (a, b) => a!.Width == b!.Width && a.Height == b.Height && a.Argb.SequenceEqual(b.Argb), image => image.Width ^ image.Height);
-
-    private static void AddBox(Rhino.RhinoDoc document) =>
-        document.Objects.Add(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 10, 10))));
 
     private static Image32 Pixels(Image? image) => Pixels(Headless.OnUi(() => ((Bitmap)image!).ToByteArray(ImageFormat.Png)));
 

@@ -71,6 +71,16 @@ internal sealed class RhinoWindow : IDisposable
     public void WaitForLabel(string startsWith) =>
         WaitFor(() => Headless.LabelTexts(Window).Any(text => text.StartsWith(startsWith, StringComparison.Ordinal)), $"a label starting \"{startsWith}\"");
 
+    public void WaitEnabled(string button) =>
+        WaitFor(() => Find<Button>(item => item.Text == button).Enabled, $"\"{button}\" to turn on");
+
+    /// <summary>A 10 mm box for a document that needs something to capture or select.</summary>
+    public static void AddBox(RhinoDoc document, bool select = false)
+    {
+        var id = document.Objects.Add(Rhino.Geometry.Brep.CreateFromBox(new Rhino.Geometry.BoundingBox(new Rhino.Geometry.Point3d(0, 0, 0), new Rhino.Geometry.Point3d(10, 10, 10))));
+        if (select) document.Objects.Select(id);
+    }
+
     public void TypeInto<T>(Func<T, bool> field, string text) where T : TextControl => Headless.Type(Find(field), text);
 
     /// <summary>Signs in on Me with a new account; credits, free 3D uses and membership come from the test's own grant.</summary>
@@ -85,7 +95,7 @@ internal sealed class RhinoWindow : IDisposable
         if (credits == 0 && free3DUses == 0 && !member) return;
         TestServices.Host.Grant(Email, credits, free3DUses, member);
         // Opening Me reloads the page in the background; its button is off until that ends.
-        WaitFor(() => Find<Button>(button => button.Text == "Refresh status").Enabled, "the Me page's reload");
+        WaitEnabled("Refresh status");
         Click("Refresh status");
         WaitFor(() => !Shows("Credits · 0.0"), "the granted credits");
     }
