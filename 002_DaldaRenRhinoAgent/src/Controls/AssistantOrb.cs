@@ -7,20 +7,13 @@ namespace DaldaRen.RhinoAgent;
 /// The decorative orb on the chat welcome panel: a violet gradient circle with a white sparkle,
 /// centred in a row of fixed height.
 /// </summary>
-internal sealed class AssistantOrb : Drawable
+internal sealed class AssistantOrb : PaintedDrawable
 {
     private const int Diameter = 64;
 
     public AssistantOrb()
     {
         Height = 76;
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        // The orb stays centred, so a change of width moves it.
-        if (Loaded) Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

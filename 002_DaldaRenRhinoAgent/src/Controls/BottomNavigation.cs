@@ -9,7 +9,7 @@ namespace DaldaRen.RhinoAgent;
 /// 2 Chat, 3 3D, 4 Me). The tab buttons are tagged "no-localize" because this control
 /// translates them itself in <see cref="RefreshLocalization"/>.
 /// </summary>
-internal sealed class BottomNavigation : Drawable, ILocalizedControl
+internal sealed class BottomNavigation : PaintedDrawable, ILocalizedControl
 {
     private static readonly string[] Labels = ["Home", "Assets", "Chat", "3D", "Me"];
     private static readonly Color BarFill = Color.FromArgb(255, 255, 255, 235);
@@ -42,12 +42,6 @@ internal sealed class BottomNavigation : Drawable, ILocalizedControl
     {
         for (var i = 0; i < _tabs.Length; i++)
             _tabs[i].Text = PluginLocalization.Translate(Labels[i]);
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        if (Loaded) Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -8,7 +8,7 @@ namespace DaldaRen.RhinoAgent;
 /// Shows an image scaled to fit and lets the user drag a rectangle over it with the primary mouse
 /// button. The selection is kept in image pixels, so it survives resizing and becomes the mask.
 /// </summary>
-internal sealed class RegionSelectionView : Drawable
+internal sealed class RegionSelectionView : PaintedDrawable
 {
     /// <summary>A selection narrower or shorter than this many image pixels does not count.</summary>
     private const int MinimumSelection = 4;
@@ -129,12 +129,6 @@ internal sealed class RegionSelectionView : Drawable
         e.Handled = true;
     }
 
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        Repaint();
-    }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
@@ -167,14 +161,5 @@ internal sealed class RegionSelectionView : Drawable
         _selection = selection;
         Repaint();
         SelectionChanged?.Invoke(this, EventArgs.Empty);
-    }
-
-    /// <summary>
-    /// Only a control on screen is repainted; one not loaded yet (or any more) paints fresh when
-    /// shown.
-    /// </summary>
-    private void Repaint()
-    {
-        if (Loaded) Invalidate();
     }
 }

@@ -7,7 +7,7 @@ namespace DaldaRen.RhinoAgent;
 /// Shows an image scaled to fit the control, keeping its aspect ratio, centred. The view does
 /// not own the image: callers dispose the bitmaps they assign.
 /// </summary>
-internal sealed class ScaledImageView : Drawable
+internal sealed class ScaledImageView : PaintedDrawable
 {
     private Image? _image;
 
@@ -17,8 +17,7 @@ internal sealed class ScaledImageView : Drawable
         set
         {
             _image = value;
-            // A control not on screen yet (or any more) paints fresh when shown.
-            if (Loaded) Invalidate();
+            Repaint();
         }
     }
 
@@ -34,12 +33,6 @@ internal sealed class ScaledImageView : Drawable
         var width = content.Width * scale;
         var height = content.Height * scale;
         return new RectangleF((area.Width - width) / 2, (area.Height - height) / 2, width, height);
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        if (Loaded) Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -4,9 +4,27 @@ using Eto.Forms;
 namespace DaldaRen.RhinoAgent;
 
 /// <summary>
+/// A drawable that paints itself from its size, so a resize repaints it. Only a control on screen
+/// is repainted; one not loaded yet (or any more) paints fresh when shown.
+/// </summary>
+internal abstract class PaintedDrawable : Drawable
+{
+    protected override void OnSizeChanged(EventArgs e)
+    {
+        base.OnSizeChanged(e);
+        Repaint();
+    }
+
+    protected void Repaint()
+    {
+        if (Loaded) Invalidate();
+    }
+}
+
+/// <summary>
 /// A page background: a soft vertical gradient in canvas tones painted behind the content.
 /// </summary>
-internal sealed class GradientSurface : Drawable
+internal sealed class GradientSurface : PaintedDrawable
 {
     private static readonly Color Top = Color.FromArgb(252, 251, 255, 255);
     private static readonly Color Bottom = Color.FromArgb(240, 234, 255, 255);
@@ -15,13 +33,6 @@ internal sealed class GradientSurface : Drawable
     {
         // Shown where a platform paints the background colour but not the gradient.
         BackgroundColor = AgentWindow.CanvasColor;
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        // The gradient spans the whole height, so a resize changes every row.
-        if (Loaded) Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -37,7 +48,7 @@ internal sealed class GradientSurface : Drawable
 /// A rounded card behind its content, with an optional one-pixel border and a soft shadow
 /// below it.
 /// </summary>
-internal class RoundedSurface : Drawable
+internal class RoundedSurface : PaintedDrawable
 {
     private readonly Color _fill;
     private readonly float _radius;
@@ -51,12 +62,6 @@ internal class RoundedSurface : Drawable
         _border = border;
         _shadow = shadow;
         Padding = padding;
-    }
-
-    protected override void OnSizeChanged(EventArgs e)
-    {
-        base.OnSizeChanged(e);
-        if (Loaded) Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)
