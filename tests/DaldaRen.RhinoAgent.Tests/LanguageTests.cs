@@ -26,14 +26,7 @@ public class LanguageTests
             Assert.Equal("de", File.ReadAllText(saved));
 
             rhino.Dispose();
-            Headless.OnUi(() =>
-            {
-                RhinoDoc.Create("Reopened");
-                RhinoApp.LoadPlugIn(typeof(DaldaRenAgentPlugin).Assembly);
-                Assert.True(RhinoApp.RunScript("DaldaRen", false));
-            });
-            Headless.RunUntilIdle();
-            var window = (Form)Assert.Single(Headless.Windows);
+            var (_, window) = RhinoWindow.RunDaldaRen("Reopened");
             Assert.Equal("DaldaRen für Rhino", window.Title);
             Headless.Click(window, "Arbeitsbereich öffnen  →");
             Headless.Click(Tabs(window)[4]);

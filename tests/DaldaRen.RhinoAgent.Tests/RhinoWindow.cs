@@ -36,10 +36,18 @@ internal sealed class RhinoWindow : IDisposable
     /// <summary>Opens a document (filled by populate), loads the plug-in, runs DaldaRen and enters the workspace.</summary>
     public static RhinoWindow Open(Action<RhinoDoc>? populate = null)
     {
+        var (document, window) = RunDaldaRen("Test model", populate);
+        Headless.Click(window, "Enter workspace  →");
+        return new RhinoWindow(document, window);
+    }
+
+    /// <summary>Does Rhino's part: opens a document, loads the plug-in and runs DaldaRen; returns its one window.</summary>
+    public static (RhinoDoc Document, Form Window) RunDaldaRen(string documentName, Action<RhinoDoc>? populate = null)
+    {
         Headless.Reset();
         var document = Headless.OnUi(() =>
         {
-            var created = RhinoDoc.Create("Test model");
+            var created = RhinoDoc.Create(documentName);
             populate?.Invoke(created);
             created.Modified = false;
             RhinoApp.LoadPlugIn(typeof(DaldaRenAgentPlugin).Assembly);
@@ -47,9 +55,7 @@ internal sealed class RhinoWindow : IDisposable
             return created;
         });
         Headless.RunUntilIdle();
-        var window = (Form)Assert.Single(Headless.Windows);
-        Headless.Click(window, "Enter workspace  →");
-        return new RhinoWindow(document, window);
+        return (document, (Form)Assert.Single(Headless.Windows));
     }
 
     public void Click(string text) => Headless.Click(Window, text);

@@ -11,15 +11,7 @@ public class StartTests
     [Fact]
     public void CommandOpensOneWindowBringsItForwardAgainAndRhinoClosesIt()
     {
-        Headless.Reset();
-        Headless.OnUi(() =>
-        {
-            RhinoDoc.Create("Start");
-            RhinoApp.LoadPlugIn(typeof(DaldaRenAgentPlugin).Assembly);
-            Assert.True(RhinoApp.RunScript("DaldaRen", false));
-        });
-        Headless.RunUntilIdle();
-        var window = (Form)Assert.Single(Headless.Windows);
+        var (_, window) = RhinoWindow.RunDaldaRen("Start");
         Assert.Equal("DaldaRen for Rhino", window.Title);
         Assert.Contains("[Enter workspace  →]", Headless.Dump(window));
 
