@@ -117,9 +117,9 @@ namespace DaldaRen.RhinoAgent
 
         private void PlaceRegionResult()
         {
-            if (_regionResultPng is null) return;
+            if (_regionResultPng is not { } bytes) return;
             var target = ChooseInsertionTargetDocument("DaldaRen region render");
-            if (target is not null) PlaceImageInRhino(target, _regionResultPng, "DaldaRen region render", "daldaren-region");
+            if (target is not null) PlaceImageInRhino(target, bytes, "DaldaRen region render", "daldaren-region");
         }
 
         private void UpdateRegionActionState()
@@ -248,9 +248,9 @@ namespace DaldaRen.RhinoAgent
 
         private void PlaceUpscaleResult()
         {
-            if (_upscaleResultBytes is null) return;
+            if (_upscaleResultBytes is not { } bytes) return;
             var target = ChooseInsertionTargetDocument("DaldaRen upscaled image");
-            if (target is not null) PlaceImageInRhino(target, _upscaleResultBytes, "DaldaRen upscaled image", "daldaren-upscaled");
+            if (target is not null) PlaceImageInRhino(target, bytes, "DaldaRen upscaled image", "daldaren-upscaled");
         }
 
         private void UpdateUpscaleActionState()
@@ -449,8 +449,9 @@ namespace DaldaRen.RhinoAgent
             {
                 // Names may be shorter than results, so fall back to a default name.
                 var sourceName = _selectedTextImage < _textImageNames.Count ? _textImageNames[_selectedTextImage] : "DaldaRen generated image";
+                var bytes = _textImageResults[_selectedTextImage];
                 var target = ChooseInsertionTargetDocument(sourceName);
-                if (target is not null) PlaceImageInRhino(target, _textImageResults[_selectedTextImage], "DaldaRen generated image", "daldaren-text-image");
+                if (target is not null) PlaceImageInRhino(target, bytes, "DaldaRen generated image", "daldaren-text-image");
             }
         }
 

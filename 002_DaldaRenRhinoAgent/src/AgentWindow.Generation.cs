@@ -105,9 +105,9 @@ internal sealed partial class AgentWindow
 
     private void PlaceRenderResult()
     {
-        if (_renderResultBytes is null) return;
+        if (_renderResultBytes is not { } bytes) return;
         var target = ChooseInsertionTargetDocument("DaldaRen render");
-        if (target is not null) PlaceImageInRhino(target, _renderResultBytes, "DaldaRen render", "daldaren-render");
+        if (target is not null) PlaceImageInRhino(target, bytes, "DaldaRen render", "daldaren-render");
     }
 
     private Task Generate3DAsync() =>

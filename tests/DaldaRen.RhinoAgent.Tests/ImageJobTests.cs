@@ -3,7 +3,7 @@ using DaldaRen.RhinoAgent.Capture;
 using Eto.Drawing;
 using Eto.Forms;
 using EtoHeadless;
-using Rhino.DocObjects;
+using Rhino;
 using Rhino.Geometry;
 using Xunit;
 using SD = System.Drawing;
@@ -46,8 +46,10 @@ public class ImageJobTests
         var saved = SaveAs(rhino, "Save selected");
         Assert.Equal(candidates[1], saved, PixelsComparer);
         Assert.Equal((768, 432), (saved.Width, saved.Height));
-        Assert.Equal(candidates[1], Pixels(File.ReadAllBytes(PlaceInThisDocument(rhino))), PixelsComparer);
+        Assert.Equal(candidates[1], Pixels(File.ReadAllBytes(rhino.Place("This Document"))), PixelsComparer);
         Assert.Single(rhino.Document.Objects);
+        Assert.Equal(candidates[1], Pixels(File.ReadAllBytes(rhino.Place("New Document", "Continue Without Saving"))), PixelsComparer);
+        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     [Fact]
@@ -81,8 +83,8 @@ public class ImageJobTests
         Assert.True(changed.Length > 200 * 150 * 9 / 10);
         Assert.Equal((200, 150, 399, 299), (changed.Min(i => i % source.Width), changed.Min(i => i / source.Width),
             changed.Max(i => i % source.Width), changed.Max(i => i / source.Width)));
-        Assert.Equal(result, Pixels(File.ReadAllBytes(PlaceInThisDocument(rhino))), PixelsComparer);
-        Assert.Equal(2, rhino.Document.Objects.Count);
+        Assert.Equal(result, Pixels(File.ReadAllBytes(rhino.Place("New Document"))), PixelsComparer);
+        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     [Fact]
@@ -116,7 +118,8 @@ public class ImageJobTests
 
         var saved = SaveAs(rhino, "Save result");
         Assert.Equal((900, 600), (saved.Width, saved.Height));
-        Assert.Equal(saved, Pixels(File.ReadAllBytes(PlaceInThisDocument(rhino))), PixelsComparer);
+        Assert.Equal(saved, Pixels(File.ReadAllBytes(rhino.Place("New Document"))), PixelsComparer);
+        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     private sealed record Image32(int Width, int Height, int[] Argb);
@@ -144,19 +147,5 @@ public class ImageJobTests
         rhino.Click(button);
         Assert.Equal("Saved saved.png", rhino.Label("Saved"));
         return Pixels(File.ReadAllBytes(path));
-    }
-
-    /// <summary>Places the result in this document and returns the picture file its new frame shows.</summary>
-    private static string PlaceInThisDocument(RhinoWindow rhino)
-    {
-        Headless.AnswerNextDialog("This Document");
-        rhino.Click("Place in Rhino");
-        Assert.Equal("Choose Rhino Destination", Headless.ShownDialogs[^1].Title);
-        return Headless.OnUi(() =>
-        {
-            var frame = rhino.Document.Objects.Last();
-            Assert.True(frame.ObjectType == ObjectType.Mesh && frame.IsSelected);
-            return rhino.Document.Materials[frame.Attributes.MaterialIndex]!.PhysicallyBased.GetTexture(TextureType.PBR_BaseColor)!.FileName;
-        });
     }
 }

@@ -87,6 +87,22 @@ internal sealed class RhinoWindow : IDisposable
         if (select) document.Objects.Select(id);
     }
 
+    /// <summary>Clicks "Place in Rhino", answers the destination dialog (and any save prompt) and
+    /// returns the picture file that the new, selected frame in the active document shows.</summary>
+    public string Place(params string[] answers)
+    {
+        var shown = Headless.ShownDialogs.Count;
+        foreach (var answer in answers) Headless.AnswerNextDialog(answer);
+        Click("Place in Rhino");
+        Assert.Equal((shown + answers.Length, "Choose Rhino Destination"), (Headless.ShownDialogs.Count, Headless.ShownDialogs[shown].Title));
+        return Headless.OnUi(() =>
+        {
+            var frame = RhinoDoc.ActiveDoc!.Objects.Last();
+            Assert.True(frame.ObjectType == Rhino.DocObjects.ObjectType.Mesh && frame.IsSelected);
+            return RhinoDoc.ActiveDoc.Materials[frame.Attributes.MaterialIndex]!.PhysicallyBased.GetTexture(Rhino.DocObjects.TextureType.PBR_BaseColor)!.FileName;
+        });
+    }
+
     public void TypeInto<T>(Func<T, bool> field, string text) where T : TextControl => Headless.Type(Find(field), text);
 
     /// <summary>Signs in on Me with a new account; credits, free 3D uses and membership come from the test's own grant.</summary>
