@@ -17,7 +17,7 @@
 //     else daldaren-text-to-3d of the remembered request (or this prompt). Hi3D price, a free 3D use
 //     covering all but the reference coins.
 //  4. "render": with an attached view → daldaren-render-view ("v1"/"v2" pick V1/V2, else V3; 1/2/3
-//     coins). Without → requests capture-active-view and renders the captured view on resume.
+//     coins). Without → text asking to attach the view with the ＋ button and ask again (no charge).
 //  5. "image" | "picture" | "photo" | "draw", or an answer naming a model after a model question:
 //     the image model named in the prompt (label, longest match) or else the id sent by the plug-in;
 //     with neither → asks which model, one "- <label>" line per model, and remembers the request.
@@ -29,7 +29,7 @@
 // result. Generations charge when they start (an "error" event {message} when the balance is short)
 // and save their artifacts to the asset history. On resume: declined → "The action was declined." plus
 // the plug-in's message; not completed → "The Rhino action did not complete: …"; completed → the
-// document info, selection summary, capture (and the pending render) or "Done: <message>".
+// document info, selection summary, capture or "Done: <message>".
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -163,10 +163,7 @@ internal sealed class AgentResponder(ServiceState state)
             if (!string.IsNullOrWhiteSpace(attachmentUrl))
                 await RenderAsync(turn, attachmentUrl, model, place);
             else
-            {
-                await turn.Events.TextAsync("I need the current Rhino view first, so I am asking the plug-in to capture it.");
-                await RequestActionAsync(turn, "capture-active-view", "Capture the active Rhino view", followUp: $"render:{model}:{place}");
-            }
+                await turn.Events.TextAsync("I need the current Rhino view first. Attach it with the ＋ button, then ask me again to render it.");
         }
         else if (Has(lower, "image", "picture", "photo", "draw") || session.PendingImagePrompt is not null && ModelNamedIn(prompt) is not null)
             await ImageAsync(turn, prompt, imageModelId, place);
@@ -216,9 +213,6 @@ internal sealed class AgentResponder(ServiceState state)
                 break;
             case "get-selection-summary":
                 await turn.Events.TextAsync($"{Read(payload, "selectedObjectCount")} object(s) selected. {Read(payload, "summary")}");
-                break;
-            case "capture-active-view" when action.FollowUp?.Split(':') is ["render", var model, var place]:
-                await RenderAsync(turn, Read(payload, "imageUrl"), model, place == bool.TrueString);
                 break;
             case "capture-active-view":
                 await turn.Events.TextAsync($"I captured the active view at {Read(payload, "width")} × {Read(payload, "height")}; it is saved in your assets.");
@@ -386,12 +380,11 @@ internal sealed class AgentResponder(ServiceState state)
         await turn.Events.EventAsync("tool-result", new { toolCallId, toolName, artifacts = new[] { artifact } });
     }
 
-    private async Task RequestActionAsync(Turn turn, string action, string title, ArtifactRecord? artifact = null, object? material = null,
-        string? followUp = null)
+    private async Task RequestActionAsync(Turn turn, string action, string title, ArtifactRecord? artifact = null, object? material = null)
     {
         var tool = RhinoAgentToolCatalog.All.Single(item => item.Id == "rhino-" + action);
         var pending = new PendingAction(ServiceState.NewId(), turn.RunId, "call_" + ServiceState.NewId()[..12], turn.Account, turn.Session,
-            action, turn.Document, followUp);
+            action, turn.Document);
         state.Actions[pending.Id] = pending;
         var document = turn.Document;
         await turn.Events.EventAsync("rhino-action", new

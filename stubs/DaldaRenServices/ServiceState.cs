@@ -51,9 +51,9 @@ internal sealed class AgentSession(string id, string title, DateTimeOffset creat
     public ArtifactRecord? LatestArtifact { get; set; }
 }
 
-/// <summary>A plug-in action the agent asked for; FollowUp says what to do with its result.</summary>
+/// <summary>A plug-in action the agent asked for.</summary>
 internal sealed class PendingAction(string id, string runId, string toolCallId, Account account, AgentSession session,
-    string action, DocumentInfo document, string? followUp)
+    string action, DocumentInfo document)
 {
     public string Id { get; } = id;
     public string RunId { get; } = runId;
@@ -62,7 +62,6 @@ internal sealed class PendingAction(string id, string runId, string toolCallId, 
     public AgentSession Session { get; } = session;
     public string Action { get; } = action;
     public DocumentInfo Document { get; } = document;
-    public string? FollowUp { get; } = followUp;
     public bool Resumed { get; set; }
 }
 

@@ -91,9 +91,21 @@ public class ChatTests
         Assert.True(created != rhino.Document && created.Objects.Count == 1);
         Assert.StartsWith("Done: Imported 1 object(s)", rhino.Label("Done: Imported"));
 
+        rhino.Click("New conversation");
+        var credits = TestServices.Host.Credits(rhino.Email!);
+        rhino.Click("Render this view");
+        WaitForReply(rhino);
+        Assert.True(rhino.Shows("I need the current Rhino view first. Attach it with the ＋ button, then ask me again to render it."));
+        Assert.Equal(credits, TestServices.Host.Credits(rhino.Email!));
+        rhino.Click("New conversation");
         Headless.AnswerNextDialog("Yes");
         rhino.Click("＋");
         Assert.True(rhino.Shows("⌁  DaldaRen asset attached · Untitled") && rhino.Shows("View saved to assets · Agent ready"));
+        rhino.Click("Render this view");
+        rhino.WaitForLabel("Image ready");
+        Assert.True(rhino.Shows("Here is the V3 render of your view (3 coins).") && TestServices.Host.Credits(rhino.Email!) == credits - 3);
+        Assert.Matches(@"daldaren-render-v3-\w+\.png\n\[Place in Rhino\]", Headless.Dump(rhino.Window));
+        Assert.True(rhino.Find<Button>(button => button.Text == "Save Image").Enabled);
     }
 
     [Fact]
