@@ -45,8 +45,7 @@ public class GenerationTests
         Assert.True(rhino.Shows("Saved render.png"));
         Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(png), 1, 3));
 
-        Headless.AnswerNextDialog("This Document");
-        rhino.Click("Place in Rhino");
+        rhino.Place("This Document");
         var frame = rhino.Document.Objects.Last().Geometry.GetBoundingBox(true);
         Assert.Equal((2, 200.0, 150.0), (rhino.Document.Objects.Count, frame.Max.X - frame.Min.X, frame.Max.Y - frame.Min.Y));
         Assert.True(File.Exists(rhino.Place("New Document", "Continue Without Saving")) && RhinoDoc.ActiveDoc != rhino.Document);
