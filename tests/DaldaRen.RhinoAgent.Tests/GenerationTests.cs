@@ -48,7 +48,7 @@ public class GenerationTests
         rhino.Place("This Document");
         var frame = rhino.Document.Objects.Last().Geometry.GetBoundingBox(true);
         Assert.Equal((2, 200.0, 150.0), (rhino.Document.Objects.Count, frame.Max.X - frame.Min.X, frame.Max.Y - frame.Min.Y));
-        Assert.True(File.Exists(rhino.Place("New Document", "Continue Without Saving")) && RhinoDoc.ActiveDoc != rhino.Document);
+        Assert.True(File.Exists(rhino.Place("New Document", "Continue Without Saving")));
         frame = RhinoDoc.ActiveDoc!.Objects.Single().Geometry.GetBoundingBox(true);
         Assert.Equal((200.0, 150.0), (frame.Max.X - frame.Min.X, frame.Max.Y - frame.Min.Y));
         // The new document starts without a capture, so cancelling a render needs a new one.

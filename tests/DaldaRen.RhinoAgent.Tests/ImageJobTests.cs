@@ -3,7 +3,6 @@ using DaldaRen.RhinoAgent.Capture;
 using Eto.Drawing;
 using Eto.Forms;
 using EtoHeadless;
-using Rhino;
 using Rhino.Geometry;
 using Xunit;
 using SD = System.Drawing;
@@ -49,7 +48,6 @@ public class ImageJobTests
         Assert.Equal(candidates[1], Pixels(File.ReadAllBytes(rhino.Place("This Document"))), PixelsComparer);
         Assert.Single(rhino.Document.Objects);
         Assert.Equal(candidates[1], Pixels(File.ReadAllBytes(rhino.Place("New Document", "Continue Without Saving"))), PixelsComparer);
-        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     [Fact]
@@ -84,7 +82,6 @@ public class ImageJobTests
         Assert.Equal((200, 150, 399, 299), (changed.Min(i => i % source.Width), changed.Min(i => i / source.Width),
             changed.Max(i => i % source.Width), changed.Max(i => i / source.Width)));
         Assert.Equal(result, Pixels(File.ReadAllBytes(rhino.Place("New Document"))), PixelsComparer);
-        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     [Fact]
@@ -119,7 +116,6 @@ public class ImageJobTests
         var saved = SaveAs(rhino, "Save result");
         Assert.Equal((900, 600), (saved.Width, saved.Height));
         Assert.Equal(saved, Pixels(File.ReadAllBytes(rhino.Place("New Document"))), PixelsComparer);
-        Assert.True(RhinoDoc.ActiveDoc != rhino.Document && RhinoDoc.ActiveDoc!.Objects.Count == 1);
     }
 
     private sealed record Image32(int Width, int Height, int[] Argb);

@@ -88,7 +88,7 @@ internal sealed class RhinoWindow : IDisposable
     }
 
     /// <summary>Clicks "Place in Rhino", answers the destination dialog (and any save prompt) and
-    /// returns the picture file that the new, selected frame in the active document shows.</summary>
+    /// returns the picture file that the new, selected frame in the active document shows. A new document holds the frame alone.</summary>
     public string Place(params string[] answers)
     {
         var shown = Headless.ShownDialogs.Count;
@@ -99,6 +99,7 @@ internal sealed class RhinoWindow : IDisposable
         {
             var frame = RhinoDoc.ActiveDoc!.Objects.Last();
             Assert.True(frame.ObjectType == Rhino.DocObjects.ObjectType.Mesh && frame.IsSelected);
+            Assert.True(answers[0] != "New Document" || RhinoDoc.ActiveDoc != Document && RhinoDoc.ActiveDoc.Objects.Count == 1);
             return RhinoDoc.ActiveDoc.Materials[frame.Attributes.MaterialIndex]!.PhysicallyBased.GetTexture(Rhino.DocObjects.TextureType.PBR_BaseColor)!.FileName;
         });
     }
