@@ -16,7 +16,8 @@ public sealed class LocalizationCatalog
     {
         _translations = translations;
         _templates = translations
-            .Where(pair => Placeholder.IsMatch(pair.Key))
+            // A blank value is no template: the string falls through to the next one, or to itself.
+            .Where(pair => Placeholder.IsMatch(pair.Key) && !string.IsNullOrWhiteSpace(pair.Value))
             .OrderByDescending(pair => Placeholder.Replace(pair.Key, string.Empty).Length)
             .Select(pair =>
             {

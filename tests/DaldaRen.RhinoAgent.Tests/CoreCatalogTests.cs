@@ -10,6 +10,7 @@ public class LocalizationCatalogTests
         ["Ready"] = "Bereit",
         ["Saved"] = " ",
         ["{0}"] = "«{0}»",
+        ["Page {0}"] = "",
         ["Step {0} of {1}"] = "{1} Schritte, Schritt {0}"
     });
 
@@ -19,6 +20,7 @@ public class LocalizationCatalogTests
         Assert.Equal("Bereit", Catalog.Translate("Ready"));
         Assert.Equal("«Saved»", Catalog.Translate("Saved"));
         Assert.Equal("«Elsewhere»", Catalog.Translate("Elsewhere"));
+        Assert.Equal("«Page 3»", Catalog.Translate("Page 3"));
         Assert.Equal("plain", new LocalizationCatalog(new Dictionary<string, string>()).Translate("plain"));
     }
 
