@@ -361,7 +361,7 @@ namespace DaldaRen.RhinoAgent
                 material.ToPhysicallyBased();
                 var physical = material.PhysicallyBased;
                 SetPbrTexture(physical, baseColor, TextureType.PBR_BaseColor);
-                SetPbrTexture(physical, normal, TextureType.PBR_Displacement);
+                SetPbrTexture(physical, normal, TextureType.Bump);
                 SetPbrTexture(physical, roughness, TextureType.PBR_Roughness);
                 SetPbrTexture(physical, metallic, TextureType.PBR_Metallic);
                 SetPbrTexture(physical, ambientOcclusion, TextureType.PBR_AmbientOcclusion);

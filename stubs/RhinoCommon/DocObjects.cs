@@ -10,7 +10,7 @@ public enum ObjectType
 
 public enum ObjectMaterialSource { MaterialFromLayer, MaterialFromObject, MaterialFromParent }
 
-public enum TextureType { PBR_BaseColor, PBR_Displacement, PBR_Roughness, PBR_Metallic, PBR_AmbientOcclusion }
+public enum TextureType { PBR_BaseColor, Bump, PBR_Roughness, PBR_Metallic, PBR_AmbientOcclusion }
 
 public sealed class RhinoObject
 {

@@ -109,7 +109,7 @@ public class DocumentJobTests
         var material = document.Materials[document.Materials.Count - 1]!;
         Assert.Equal("Oak", material.Name);
         string? Slot(TextureType slot) => Path.GetFileName(material.PhysicallyBased.GetTexture(slot)?.FileName);
-        Assert.Equal(["base-color.png", "normal.png", "roughness.png", null], new[] { TextureType.PBR_BaseColor, TextureType.PBR_Displacement, TextureType.PBR_Roughness, TextureType.PBR_Metallic }.Select(Slot));
+        Assert.Equal(["base-color.png", "normal.png", "roughness.png", null], new[] { TextureType.PBR_BaseColor, TextureType.Bump, TextureType.PBR_Roughness, TextureType.PBR_Metallic }.Select(Slot));
         Assert.Equal(new[] { true, false, true }, ids.Select(id => document.Objects.FindId(id)!.Attributes.MaterialIndex == document.Materials.Count - 1));
 
         Assert.True(Headless.OnUi(document.Undo));
