@@ -264,9 +264,11 @@ namespace DaldaRen.RhinoAgent
                         var roughnessPath = await DownloadOptionalMaterialMapAsync(material.Maps.Roughness, temporaryDirectory, "roughness", cancellationToken);
                         var metallicPath = await DownloadOptionalMaterialMapAsync(material.Maps.Metallic, temporaryDirectory, "metallic", cancellationToken);
                         var ambientOcclusionPath = await DownloadOptionalMaterialMapAsync(material.Maps.AmbientOcclusion, temporaryDirectory, "ambient-occlusion", cancellationToken);
-                        // The selection is read again after the downloads, but it was already
-                        // checked against the request before approval.
+                        // The selection is read again after the downloads and must still be the
+                        // one approved, since the user may have changed it meanwhile.
                         var selectedObjects = originalDocument.Objects.GetSelectedObjects(false, false).ToArray();
+                        if (!selectedObjects.Select(item => item.Id.ToString()).Order(StringComparer.Ordinal).SequenceEqual(currentSelection, StringComparer.Ordinal))
+                            throw new InvalidOperationException("The Rhino selection changed after the material action was requested. Select the original objects and try again.");
                         ApplyPbrMaterialToObjects(
                             originalDocument,
                             material.Name,

@@ -111,7 +111,7 @@ public class ChatTests
     [Fact]
     public void MaterialActionIsDeclinedByTheUserAndRefusedWhenTheSelectionChanged()
     {
-        using var rhino = RhinoWindow.Open(document => RhinoWindow.AddBox(document, select: true));
+        using var rhino = RhinoWindow.Open(document => { RhinoWindow.AddBox(document, select: true); RhinoWindow.AddBox(document); });
         rhino.SignIn(credits: 10);
         rhino.Tab("Chat");
         Headless.AnswerNextDialog("No");
@@ -126,6 +126,22 @@ public class ChatTests
         Assert.True(rhino.Shows("The action was declined. The Rhino selection changed after the material action was requested. " +
             "Select the original objects and try again."));
         Assert.Single(Headless.ShownDialogs);
+        Assert.Equal(0, rhino.Document.Materials.Count);
+
+        // Approved, then the user selects the other box while the texture maps download.
+        var (first, other) = (rhino.Document.Objects.First(), rhino.Document.Objects.Last());
+        foreach (var label in Headless.FindAll<Label>(rhino.Window))
+            label.TextChanged += (_, _) =>
+            {
+                if (label.Text != "Downloading PBR texture maps…") return;
+                rhino.Document.Objects.UnselectAll();
+                rhino.Document.Objects.Select(other.Id);
+            };
+        Headless.OnUi(() => rhino.Document.Objects.Select(first.Id));
+        Headless.AnswerNextDialog("Yes");
+        Send(rhino, "Apply an oak material");
+        Assert.True(rhino.Shows("The Rhino action did not complete: The Rhino selection changed after the material action was requested. " +
+            "Select the original objects and try again."));
         Assert.Equal(0, rhino.Document.Materials.Count);
     }
 
