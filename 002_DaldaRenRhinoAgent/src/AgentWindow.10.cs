@@ -92,6 +92,8 @@ internal sealed partial class AgentWindow
         // Claims the single busy slot before any await, so a second click during session creation
         // is rejected by the check above.
         _agentCancellation = cancellation;
+        // Read before the buttons are frozen: a free-text reply to an open model card re-offers it.
+        var modelChoicesWereOpen = _agentModelChoiceButtons.Any(button => button.Enabled);
         foreach (var button in _agentModelChoiceButtons)
         {
             button.Enabled = false;
@@ -278,7 +280,7 @@ internal sealed partial class AgentWindow
                     _agentStatusLabel.Text = PluginLocalization.Translate("Hi3D generation settings");
                 }
                 else if (LooksLikeImageModelQuestion(streamedAssistantText)
-                    || _agentModelChoiceButtons.Any(button => button.Enabled))
+                    || modelChoicesWereOpen)
                 {
                     AddAgentImageModelChoices();
                     _agentStatusLabel.Text = "Choose an image model to continue";
