@@ -232,9 +232,9 @@ internal sealed partial class AgentWindow : Form
 
     private void UpdateMeAvatar(string displayName, string email)
     {
-        // A name that is the untranslated placeholder is skipped in favour of the email, so the
-        // avatar shows a real initial; with neither, it falls back to "P".
-        var source = string.IsNullOrWhiteSpace(displayName) || displayName.Equals("DaldaRen member", StringComparison.Ordinal)
+        // A name that is the placeholder, in the current language, is skipped in favour of the
+        // email, so the avatar shows a real initial; with neither, it falls back to "P".
+        var source = string.IsNullOrWhiteSpace(displayName) || displayName.Equals(PluginLocalization.Translate("DaldaRen member"), StringComparison.Ordinal)
             ? email
             : displayName;
         _meAvatarLabel.Text = string.IsNullOrWhiteSpace(source) ? "P" : source.Trim()[0].ToString().ToUpperInvariant();
