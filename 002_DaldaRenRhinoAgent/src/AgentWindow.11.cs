@@ -18,7 +18,8 @@ namespace DaldaRen.RhinoAgent
             try
             {
                 if (!ConfirmCaptureAssetUpload()) return;
-                var captured = Capture.ViewCaptureService.Capture(RequireTargetDocument());
+                var document = RequireTargetDocument();
+                var captured = Capture.ViewCaptureService.Capture(document);
                 // Only the PNG bytes are kept, because the region editor works from bytes and not
                 // from the preview bitmap, so the preview is released here.
                 captured.Preview.Dispose();
@@ -30,7 +31,10 @@ namespace DaldaRen.RhinoAgent
                 _regionEditor.SetImage(_regionSourcePng);
                 _regionStatus.Text = "Saving capture to DaldaRen assets…";
                 // This capture upload takes no cancel token, so the Cancel button cannot stop it.
-                _regionSourceAssetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+                // After a document switch meanwhile, the capture is the previous document's and is dropped.
+                var assetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+                if (_documentSerialNumber != document.RuntimeSerialNumber) return;
+                _regionSourceAssetUrl = assetUrl;
                 _regionStatus.Text = "Private asset saved · Drag over the area to replace.";
                 await RefreshAssetsAsync();
                 UpdateRegionActionState();
@@ -145,7 +149,10 @@ namespace DaldaRen.RhinoAgent
                 _upscaleResultBytes = null;
                 _upscalePreview.Image = captured.Preview;
                 _upscaleStatus.Text = "Saving capture to DaldaRen assets…";
-                _upscaleSourceAssetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+                var assetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+                // After a document switch meanwhile, the capture is the previous document's and is dropped.
+                if (_documentSerialNumber != document.RuntimeSerialNumber) return;
+                _upscaleSourceAssetUrl = assetUrl;
                 _upscaleStatus.Text = "Private asset · Current view from " + DisplayName(document);
                 await RefreshAssetsAsync();
                 UpdateUpscaleActionState();

@@ -139,8 +139,10 @@ namespace DaldaRen.RhinoAgent {
    _preview.Image=captured.Preview;_capturedViewPng=captured.PngBytes;_capturedViewAssetUrl=null;_renderResultBytes=null;
    _statusLabel.Text="Saving capture to DaldaRen assets…";
    // Not cancellable, because CancellationToken.None is passed. A switch of document during the
-   // upload does not stop it.
-   _capturedViewAssetUrl=await _testSession.UploadPngAsync(captured.PngBytes,CancellationToken.None,null);
+   // upload does not stop it, but its URL is then dropped: the capture shows the previous document.
+   var assetUrl=await _testSession.UploadPngAsync(captured.PngBytes,CancellationToken.None,null);
+   if(_documentSerialNumber!=document.RuntimeSerialNumber)return;
+   _capturedViewAssetUrl=assetUrl;
    _renderInputLabel.Text="Private asset · View from "+DisplayName(document);_statusLabel.Text="Capture saved to DaldaRen assets and ready for AI Render";
    await RefreshAssetsAsync();UpdateCloudActionState();}
   catch(Exception error){_statusLabel.Text="Capture failed: "+error.Message;}}
@@ -166,7 +168,9 @@ namespace DaldaRen.RhinoAgent {
    // upload finishes.
    _imageTo3DPreview.Image=captured.Preview;_sourceImagePath=null;_sourceImageAssetUrl=null;
    _imageInputLabel.Text="Saving Rhino capture to DaldaRen assets…";
-   _sourceImageAssetUrl=await _testSession.UploadPngAsync(captured.PngBytes,CancellationToken.None,null);
+   var assetUrl=await _testSession.UploadPngAsync(captured.PngBytes,CancellationToken.None,null);
+   // After a document switch during the upload the source stays reset: this view is the previous document's.
+   if(_documentSerialNumber==document.RuntimeSerialNumber)_sourceImageAssetUrl=assetUrl;
    _imageInputLabel.Text="Private asset · Rhino view from "+DisplayName(document);
    await RefreshAssetsAsync();UpdateCloudActionState();}
   catch(Exception error){_imageInputLabel.Text="Capture failed: "+error.Message;}}

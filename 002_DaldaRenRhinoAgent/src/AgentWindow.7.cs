@@ -268,7 +268,10 @@ internal sealed partial class AgentWindow : Form
             _agentImageArtifact = null;
             _agentPreview.Image = captured.Preview;
             _agentStatusLabel.Text = "Saving capture to DaldaRen assets…";
-            _agentCapturedViewAssetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+            var assetUrl = await _testSession.UploadPngAsync(captured.PngBytes);
+            // After a document switch meanwhile, the capture is the previous document's and is dropped.
+            if (_documentSerialNumber != document.RuntimeSerialNumber) return;
+            _agentCapturedViewAssetUrl = assetUrl;
             _agentArtifactLabel.Text = $"Private asset · Active view from {DisplayName(document)}";
             _agentAttachmentLabel.Text = $"⌁  DaldaRen asset attached · {DisplayName(document)}";
             _agentAttachmentLabel.Visible = true;
