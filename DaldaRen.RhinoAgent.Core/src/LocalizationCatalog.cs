@@ -10,7 +10,7 @@ public sealed class LocalizationCatalog
     private static readonly Regex Placeholder = new(@"\{(\d+)\}", RegexOptions.CultureInvariant);
     private readonly IReadOnlyDictionary<string, string> _translations;
     private readonly Dictionary<string, string> _cache = new(StringComparer.Ordinal);
-    private readonly (Regex Matcher, string Result)[] _templates;
+    private readonly (Regex Matcher, string Template)[] _templates;
 
     public LocalizationCatalog(IReadOnlyDictionary<string, string> translations)
     {

@@ -56,14 +56,14 @@ namespace DaldaRen.RhinoAgent {
   // Falls back to index 0 when no supported locale matches the current culture: FirstOrDefault
   // then yields a default tuple whose index is 0, and Math.Max keeps the result from going
   // negative.
-  _languagePicker.SelectedIndex=Math.Max(0,PluginLocalization.SupportedLocales.Select((locale,index)=>(locale,index)).FirstOrDefault(item=>item.Item1.Code.Equals(PluginLocalization.CurrentCulture,StringComparison.OrdinalIgnoreCase)).index);
+  _languagePicker.SelectedIndex=Math.Max(0,PluginLocalization.SupportedLocales.Select((locale,index)=>(locale,index)).FirstOrDefault(item=>item.locale.Code.Equals(PluginLocalization.CurrentCulture,StringComparison.OrdinalIgnoreCase)).index);
   // Runs on every selection change, including the one set just above. An index outside
   // SupportedLocales is ignored so SetCulture never sees a bad code.
   _languagePicker.SelectedIndexChanged+=(_,_)=>{if(_languagePicker.SelectedIndex<0||_languagePicker.SelectedIndex>=PluginLocalization.SupportedLocales.Count)return;
    PluginLocalization.SetCulture(PluginLocalization.SupportedLocales[_languagePicker.SelectedIndex].Code,true);Title=PluginLocalization.Translate("DaldaRen for Rhino");
    RefreshHi3DOptionLabels();_refreshAgent3DChoices?.Invoke();
    RefreshDropDownLabels(_upscaleCreativity,new[]{"Minimum","Low","Slight","Medium","High"});
-   RefreshAssetListLabels();RefreshDropDownLabels(_textImageModel,TextToImageModels.Select(model=>model.Item1).ToArray());RefreshDocumentLabels();RefreshAccountPlaceholders();
+   RefreshAssetListLabels();RefreshDropDownLabels(_textImageModel,TextToImageModels.Select(model=>model.Label).ToArray());RefreshDocumentLabels();RefreshAccountPlaceholders();
    RefreshEnvironmentLabels();
   // The first session entry with an empty key is the "Conversation history" placeholder; only its
   // text is re-translated, and real sessions keep their titles.
@@ -84,7 +84,7 @@ namespace DaldaRen.RhinoAgent {
  static Control CreateTitle(string title,string description)=>new TableLayout{Spacing=new Size(0,4),Rows={
   FullWidth(new Label{Text=title,Font=new Font(SystemFont.Bold,17),TextColor=InkColor}),
   FullWidth(new Label{Text=description,TextColor=MutedColor,Wrap=WrapMode.Word})}};
- static Drawable CreateDivider()=>new Eto.Forms.Drawable{Height=1,BackgroundColor=Color.FromArgb(225,222,232,255)};
+ static Drawable CreateDivider()=>new Drawable{Height=1,BackgroundColor=Color.FromArgb(225,222,232,255)};
  Button CreateButton(string text,Action action){var button=new Button{Text=text,BackgroundColor=AccentSoftColor,TextColor=InkColor};
   button.Click+=(_,_)=>RunSafely(action);return button;}
  void ApplyTheme(){

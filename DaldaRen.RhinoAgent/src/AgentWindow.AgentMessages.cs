@@ -157,7 +157,7 @@ internal sealed partial class AgentWindow
                     {
                         // Stream events may arrive off the UI thread, so text updates are
                         // marshalled; a cancelled request stops changing the transcript.
-                        Eto.Forms.Application.Instance.Invoke(() =>
+                        Application.Instance.Invoke(() =>
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {

@@ -167,7 +167,7 @@ internal sealed partial class AgentWindow : Form
         _rhinoAgentClient = new RhinoAgentClient();
         _lastSelectionSummary = string.Empty;
         _availableAgentSessions = [];
-        _agentHistoryNavigation = new DaldaRen.RhinoAgent.Core.ConversationHistoryNavigation();
+        _agentHistoryNavigation = new ConversationHistoryNavigation();
         _textImagePrompt = new TextArea { Height = 82, Wrap = true };
         _textImageNegativePrompt = new TextBox { PlaceholderText = "Optional: elements to avoid" };
         _textImageModel = new DropDown();

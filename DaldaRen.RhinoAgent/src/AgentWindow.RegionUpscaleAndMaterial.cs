@@ -94,7 +94,7 @@ namespace DaldaRen.RhinoAgent
             }
             catch (Exception ex)
             {
-                Rhino.RhinoApp.WriteLine($"DaldaRen region rendering failed: {ex}");
+                RhinoApp.WriteLine($"DaldaRen region rendering failed: {ex}");
                 _regionStatus.Text = "Region rendering failed: " + ex.Message;
             }
             finally
@@ -230,7 +230,7 @@ namespace DaldaRen.RhinoAgent
             }
             catch (Exception ex)
             {
-                Rhino.RhinoApp.WriteLine($"DaldaRen image upscaling failed: {ex}");
+                RhinoApp.WriteLine($"DaldaRen image upscaling failed: {ex}");
                 _upscaleStatus.Text = "Upscaling failed: " + ex.Message;
             }
             finally
@@ -511,7 +511,7 @@ namespace DaldaRen.RhinoAgent
                     if (noneName is not null) focusRingType.SetValue(nativeTextBox, Enum.Parse(focusRingType.PropertyType, noneName));
                 }
             }
-            catch (Exception ex) { Rhino.RhinoApp.WriteLine("DaldaRen input styling fallback: " + ex.Message); }
+            catch (Exception ex) { RhinoApp.WriteLine("DaldaRen input styling fallback: " + ex.Message); }
         }
 
         private async Task<bool> ConfirmGenerationAsync(string feature, string model, string inputSummary, string? estimatedCost = null)
@@ -528,7 +528,7 @@ namespace DaldaRen.RhinoAgent
             }
             catch (Exception ex)
             {
-                Rhino.RhinoApp.WriteLine("DaldaRen generation confirmation could not load credits: " + ex.Message);
+                RhinoApp.WriteLine("DaldaRen generation confirmation could not load credits: " + ex.Message);
             }
             var localizedFeature = PluginLocalization.Translate(feature);
             var localizedModel = PluginLocalization.Translate(model);
@@ -557,7 +557,7 @@ namespace DaldaRen.RhinoAgent
                 await _rhinoAgentClient.RegisterAssetAsync(_testSession.Token, feature.ToLowerInvariant().Replace(' ', '-') + "-" + taskId,
                     kind, url, mimeType, fileName, format, feature, title, taskId, previewUrl, cancellationToken);
             }
-            catch (Exception ex) { Rhino.RhinoApp.WriteLine("DaldaRen generated asset could not be added to history: " + ex.Message); }
+            catch (Exception ex) { RhinoApp.WriteLine("DaldaRen generated asset could not be added to history: " + ex.Message); }
         }
 
         private static string SummarizePrompt(string prompt)

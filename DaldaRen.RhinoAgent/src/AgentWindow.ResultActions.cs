@@ -48,7 +48,7 @@ internal sealed partial class AgentWindow
     {
         // AsyncInvoke lets this be called from stream callbacks off the UI thread without blocking
         // them.
-        Eto.Forms.Application.Instance.AsyncInvoke(() => _agentStatusLabel.Text = status);
+        Application.Instance.AsyncInvoke(() => _agentStatusLabel.Text = status);
     }
 
     private void SaveAgentImage()

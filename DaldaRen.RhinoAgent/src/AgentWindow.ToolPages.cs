@@ -14,8 +14,8 @@ namespace DaldaRen.RhinoAgent
         /// </summary>
         private TabPage CreateTextToImagePage()
         {
-            foreach (var m in TextToImageModels)
-                _textImageModel.Items.Add(PluginLocalization.Translate(m.Item1));
+            foreach (var model in TextToImageModels)
+                _textImageModel.Items.Add(PluginLocalization.Translate(model.Label));
             // Index 4 assumes TextToImageModels has at least five entries. A shorter list would
             // throw here.
             _textImageModel.SelectedIndex = 4;
@@ -69,9 +69,9 @@ namespace DaldaRen.RhinoAgent
         private void UpdateTextImagePrice()
         {
             // The index is clamped so that -1 (nothing selected) or an out-of-range index still
-            // maps to a real entry instead of throwing. Matching uses the lower-cased Item2, so
+            // maps to a real entry instead of throwing. Matching uses the lower-cased Id, so
             // the case labels below must stay lower-case to match.
-            var model = TextToImageModels[System.Math.Clamp(_textImageModel.SelectedIndex, 0, TextToImageModels.Length - 1)].Item2.ToLowerInvariant();
+            var model = TextToImageModels[Math.Clamp(_textImageModel.SelectedIndex, 0, TextToImageModels.Length - 1)].Id.ToLowerInvariant();
             // These are per-result prices in coins. Any model name not listed falls through to
             // 0.1, so a new entry in TextToImageModels without a case here will show that low
             // price.
@@ -92,7 +92,7 @@ namespace DaldaRen.RhinoAgent
             };
             // The count is clamped to 1..4 whatever the numeric control allows, and the cast
             // truncates fractions. For example, 2.7 becomes 2 and 0 becomes 1.
-            int count = System.Math.Clamp((int)_textImageCount.Value, 1, 4);
+            int count = Math.Clamp((int)_textImageCount.Value, 1, 4);
             // The format keeps at most one decimal place. For example, 1.2 coins × 3 shows as "3.6
             // coins (1.2 × 3)", and 6 × 4 shows as "24 coins (6 × 4)". Values with more decimal
             // places would be rounded in the display.
@@ -210,9 +210,9 @@ namespace DaldaRen.RhinoAgent
         {
             // This is a local factory so every map button gets the same RunSafely wrapping and
             // secondary styling.
-            Eto.Forms.Button MapButton(string title, Action choose)
+            Button MapButton(string title, Action choose)
             {
-                var button = new Eto.Forms.Button { Text = title };
+                var button = new Button { Text = title };
                 button.Click += (_, _) => RunSafely(choose);
                 StyleSecondary(button);
                 return button;
@@ -248,7 +248,7 @@ namespace DaldaRen.RhinoAgent
         /// Creates a chooser button with the file label beside it. The label cell scales, so long
         /// paths take up the spare width.
         /// </summary>
-        private static Control CreateMaterialMapRow(Control button, Eto.Forms.Label valueLabel)
+        private static Control CreateMaterialMapRow(Control button, Label valueLabel)
         {
             return new TableLayout
             {

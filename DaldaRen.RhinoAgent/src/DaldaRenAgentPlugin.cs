@@ -28,7 +28,7 @@ namespace DaldaRen.RhinoAgent
             base.OnShutdown();
         }
 
-        private static void OnRhinoClosing(object? sender, System.EventArgs e)
+        private static void OnRhinoClosing(object? sender, EventArgs e)
         {
             AgentWindow.CloseCurrent();
         }

@@ -2,7 +2,6 @@ using System.Drawing.Imaging;
 using Eto.Drawing;
 using Rhino;
 using Rhino.Display;
-using RhinoViewCapture = Rhino.Display.ViewCapture;
 
 namespace DaldaRen.RhinoAgent.Capture;
 
@@ -12,7 +11,7 @@ internal static class ViewCaptureService
     {
         var activeView = document.Views.ActiveView ?? throw new InvalidOperationException("No active Rhino view is available.");
         var size = activeView.ActiveViewport.Size;
-        var capture = new RhinoViewCapture
+        var capture = new ViewCapture
         {
             Width = Math.Max(1, size.Width),
             Height = Math.Max(1, size.Height),
