@@ -8,12 +8,12 @@ using System.Text;
 
 public static class TestApiRequestSigner
 {
-    public static string CreateNonceHeaderName(string requestPath)
+    public static string CreateSignatureHeaderName(string requestPath)
     {
-        var pathSignature = Md5Hex(requestPath);
+        var pathHash = Md5Hex(requestPath);
         // The header name takes two hex characters from offset 5 of the path's hash, so it differs
         // per request path.
-        return "pn" + pathSignature.Substring(5, 2);
+        return "pn" + pathHash.Substring(5, 2);
     }
 
     public static string Sign(
@@ -26,12 +26,12 @@ public static class TestApiRequestSigner
         var signatureSeed = !string.IsNullOrEmpty(token)
             ? "daldaren" + token
             : "daldaren" + TrimVisitorCode(visitorCode);
-        var tokenSignature = Md5Hex(signatureSeed);
+        var tokenHash = Md5Hex(signatureSeed);
         var parameterBlock = string.Concat(
             parameters.OrderBy(pair => pair.Key, StringComparer.Ordinal)
                       .Select(pair => pair.Key + "=" + pair.Value));
-        var bodySignature = string.IsNullOrEmpty(jsonBody) ? string.Empty : Md5Hex(jsonBody);
-        return Sha256Hex(parameterBlock + bodySignature + "daldaren" + tokenSignature);
+        var bodyHash = string.IsNullOrEmpty(jsonBody) ? string.Empty : Md5Hex(jsonBody);
+        return Sha256Hex(parameterBlock + bodyHash + "daldaren" + tokenHash);
     }
 
     private static string TrimVisitorCode(string value)

@@ -117,12 +117,12 @@ public sealed class DaldaRenServicesHost : IAsyncDisposable
     /// The signed parameters are the query parameters plus "timestamp" and "nonce" (their headers),
     /// plus "bodySha256" (lower-case hex) for a non-JSON body; a JSON body is signed as itself. The
     /// bearer token, or else the visitor code header, seeds the signature, which travels in the
-    /// header named by CreateNonceHeaderName(request path).
+    /// header named by CreateSignatureHeaderName(request path).
     /// </summary>
     private async Task VerifySignatureAsync(HttpContext context)
     {
         var request = context.Request;
-        var signature = request.Headers[TestApiRequestSigner.CreateNonceHeaderName(request.Path.Value!)].ToString();
+        var signature = request.Headers[TestApiRequestSigner.CreateSignatureHeaderName(request.Path.Value!)].ToString();
         if (signature.Length == 0)
             throw new ServiceException(401, "This request is not signed: DaldaRen API requests need the test environment signature.");
         var timestamp = request.Headers[TimestampHeader].ToString();

@@ -44,7 +44,7 @@ public class CloudClientTests
         request.Headers.Add("X-DaldaRen-Timestamp", timestamp);
         request.Headers.Add("X-DaldaRen-Nonce", nonce);
         // Signed with another token than the one the request carries.
-        request.Headers.Add(TestApiRequestSigner.CreateNonceHeaderName("/api/account/profile"),
+        request.Headers.Add(TestApiRequestSigner.CreateSignatureHeaderName("/api/account/profile"),
             TestApiRequestSigner.Sign("another-token", "visitor-1", parameters));
 
         using var http = new HttpClient();

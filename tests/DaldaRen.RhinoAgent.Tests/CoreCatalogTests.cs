@@ -37,9 +37,9 @@ public class TestApiRequestSignerTests
     private static readonly Dictionary<string, string> Parameters = new() { ["b"] = "2", ["B"] = "1", ["a"] = "3" };
 
     [Fact]
-    public void NonceHeaderNameTakesTwoHashCharactersFromOffsetFive()
+    public void SignatureHeaderNameTakesTwoHashCharactersFromOffsetFive()
     {
-        Assert.Equal("pn05", TestApiRequestSigner.CreateNonceHeaderName("/api/rhino/login"));
+        Assert.Equal("pn05", TestApiRequestSigner.CreateSignatureHeaderName("/api/rhino/login"));
     }
 
     [Fact]

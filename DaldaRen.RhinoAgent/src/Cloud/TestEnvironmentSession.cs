@@ -17,7 +17,7 @@ internal sealed record DaldaRenProfile(string? DisplayName, string? Email, strin
 /// seconds, header X-DaldaRen-Timestamp) and "nonce" (header X-DaldaRen-Nonce), plus "bodySha256"
 /// (lower-case hex SHA-256) for a body that is not JSON, while a JSON body is signed as itself. The
 /// token travels as a bearer token and the visitor code in X-DaldaRen-Visitor; the signature goes in
-/// the header named by CreateNonceHeaderName(request path, e.g. "/api/account/profile").
+/// the header named by CreateSignatureHeaderName(request path, e.g. "/api/account/profile").
 /// A token the service refuses (401) or that has expired leaves the session signed out.
 /// </summary>
 internal sealed class TestEnvironmentSession : IDisposable
@@ -177,7 +177,7 @@ internal sealed class TestEnvironmentSession : IDisposable
         request.Headers.Add("X-DaldaRen-Visitor", _visitorCode);
         request.Headers.Add("X-DaldaRen-Timestamp", parameters["timestamp"]);
         request.Headers.Add("X-DaldaRen-Nonce", parameters["nonce"]);
-        request.Headers.Add(TestApiRequestSigner.CreateNonceHeaderName(uri.AbsolutePath),
+        request.Headers.Add(TestApiRequestSigner.CreateSignatureHeaderName(uri.AbsolutePath),
             TestApiRequestSigner.Sign(token, _visitorCode, parameters, jsonBody));
 
         using var response = await _http.SendAsync(request, cancellationToken);
