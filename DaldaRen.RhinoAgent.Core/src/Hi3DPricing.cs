@@ -17,9 +17,9 @@ public static class Hi3DPricing
     /// </summary>
     public static Hi3DPrice Estimate(string quality, string resultType, bool fastMode, decimal referenceImageCoins)
     {
-        var model = quality == "Master" ? 30m : 15m;
+        var modelCoins = quality == "Master" ? 30m : 15m;
         if (resultType != "Clay")
-            model += 5m;
-        return new Hi3DPrice(model, fastMode ? 10m : 0m, referenceImageCoins);
+            modelCoins += 5m;
+        return new Hi3DPrice(modelCoins, fastMode ? 10m : 0m, referenceImageCoins);
     }
 }

@@ -511,14 +511,14 @@ internal sealed partial class AgentWindow : Form
                     // still turn out to hold a GLB, which is saved the same way as a direct GLB.
                     var prepared = PrepareGeneratedModelForImport(temporaryPath);
                     extractedDirectory = prepared.ExtractedDirectory;
-                    var package = prepared.ImportPath;
+                    var modelPath = prepared.ImportPath;
                     if (extractedDirectory is null) throw new InvalidOperationException("The downloaded package did not contain an extractable model.");
-                    var extension = Path.GetExtension(package);
+                    var extension = Path.GetExtension(modelPath);
                     if (extension.Equals(".glb", StringComparison.OrdinalIgnoreCase))
                     {
                         var exactGlb = Path.ChangeExtension(dialog.FileName!, ".glb")!;
                         if (!exactGlb.Equals(dialog.FileName, StringComparison.Ordinal) && File.Exists(exactGlb)) throw new IOException($"{Path.GetFileName(exactGlb)} already exists. Choose another name.");
-                        File.Copy(package, exactGlb, overwrite: exactGlb.Equals(dialog.FileName, StringComparison.Ordinal));
+                        File.Copy(modelPath, exactGlb, overwrite: exactGlb.Equals(dialog.FileName, StringComparison.Ordinal));
                         _assetStatusLabel.Text = $"Saved {Path.GetFileName(exactGlb)} · Ready for Rhino import";
                         return;
                     }
@@ -529,7 +529,7 @@ internal sealed partial class AgentWindow : Form
                     var targetDirectory = Path.Combine(Path.GetDirectoryName(dialog.FileName!) ?? throw new InvalidOperationException("Choose a valid save location."), selectedName);
                     if (Directory.Exists(targetDirectory) || File.Exists(targetDirectory)) throw new IOException($"{selectedName} already exists. Choose another name.");
                     CopyDirectory(extractedDirectory, targetDirectory);
-                    var packagedModel = Path.GetRelativePath(extractedDirectory, package);
+                    var packagedModel = Path.GetRelativePath(extractedDirectory, modelPath);
                     var copiedModel = Path.Combine(targetDirectory, packagedModel);
                     // The model file inside the copied folder is renamed to the chosen name with a
                     // lower-case extension, keeping its relative subfolder.

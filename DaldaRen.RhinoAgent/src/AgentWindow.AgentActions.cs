@@ -69,8 +69,8 @@ namespace DaldaRen.RhinoAgent
             // A null serial means the request was not tied to a document, so any active document
             // is accepted.
             var expectedRuntimeSerial = action.Document?.RuntimeSerialNumber;
-            var preservesExactSelection = expectedRuntimeSerial is null ||
-                                          originalDocument.RuntimeSerialNumber == expectedRuntimeSerial;
+            var documentMatches = expectedRuntimeSerial is null ||
+                                  originalDocument.RuntimeSerialNumber == expectedRuntimeSerial;
             // Both id lists are sorted ordinally so the comparison below ignores selection order
             // and only checks set membership (for distinct ids).
             var expectedSelection = (action.Document?.SelectedObjectIds ?? Array.Empty<string>())
@@ -92,7 +92,7 @@ namespace DaldaRen.RhinoAgent
                                            expectedSelection.SequenceEqual(currentSelection, StringComparer.Ordinal);
             // A document or selection mismatch rejects the action before any dialog is shown, and
             // it is then reported as not approved.
-            var approved = preservesExactSelection && materialSelectionMatches && (readOnly || producesAgentDocument ||
+            var approved = documentMatches && materialSelectionMatches && (readOnly || producesAgentDocument ||
                 ShowLocalizedConfirmation(
                     PluginLocalization.Translate("Allow this Rhino action?") + "\n" +
                     action.Title + "\n\n" +
@@ -106,7 +106,7 @@ namespace DaldaRen.RhinoAgent
             var completed = false;
             // The message is chosen in the same order as the checks above, so the first failed
             // condition explains the rejection.
-            var completionMessage = preservesExactSelection is false
+            var completionMessage = documentMatches is false
                 ? $"The active Rhino document changed. Expected runtime serial {expectedRuntimeSerial}, but found {originalDocument.RuntimeSerialNumber}."
                 : materialSelectionMatches is false
                     ? "The Rhino selection changed after the material action was requested. Select the original objects and try again."
@@ -327,7 +327,7 @@ namespace DaldaRen.RhinoAgent
                         // Only the size is needed from the preview, so it is disposed before the
                         // upload await to free it early.
                         captured.Preview.Dispose();
-                        var imageUrl = await _testSession!.UploadPngAsync(captured.PngBytes, cancellationToken);
+                        var imageUrl = await _testSession.UploadPngAsync(captured.PngBytes, cancellationToken);
                         payload = new Dictionary<string, object?>
                         {
                             ["imageUrl"] = imageUrl,
@@ -362,7 +362,7 @@ namespace DaldaRen.RhinoAgent
                 // The continuation is streamed back. The event handler may set a follow-up action
                 // and collect the reply text used below for quick-reply choices.
                 await _rhinoAgentClient.ResumeActionAsync(
-                    _testSession!.Token,
+                    _testSession.Token,
                     action.ActionId,
                     approved,
                     completed,

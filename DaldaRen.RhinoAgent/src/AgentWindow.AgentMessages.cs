@@ -106,7 +106,7 @@ internal sealed partial class AgentWindow
         // this reply is streaming.
         _refreshAgent3DChoices = null;
         var cancellationToken = cancellation.Token;
-        RhinoAgentArtifact? resultArtifact = null;
+        RhinoAgentArtifact? imageArtifact = null;
         RhinoAgentArtifact? modelArtifact = null;
         RhinoPendingAction? pendingAction = null;
         // Captured by the stream callback and changed on the UI thread; it collects the whole
@@ -189,7 +189,7 @@ internal sealed partial class AgentWindow
                     if (RhinoAgentClient.ArtifactsFrom(streamEvent).FirstOrDefault(item =>
                             item.Kind.Equals("image", StringComparison.OrdinalIgnoreCase)) is { } artifact)
                     {
-                        resultArtifact = artifact;
+                        imageArtifact = artifact;
                     }
                     if (RhinoAgentClient.ArtifactsFrom(streamEvent).FirstOrDefault(item =>
                             item.Kind.Equals("model3d", StringComparison.OrdinalIgnoreCase)) is { } model)
@@ -207,7 +207,7 @@ internal sealed partial class AgentWindow
                 if (pendingAction.Action.Equals(
                         "insert-image", StringComparison.OrdinalIgnoreCase))
                 {
-                    resultArtifact = null;
+                    imageArtifact = null;
                 }
                 if (pendingAction.Action.Equals(
                         "import-model", StringComparison.OrdinalIgnoreCase))
@@ -218,23 +218,23 @@ internal sealed partial class AgentWindow
             await RefreshAgentSessionsAsync(cancellationToken);
             _agentTranscript.Text += "\n\n";
             // Adds a short notice only when the agent sent no text but did return an artifact.
-            if (_activeAgentMessage is null && (resultArtifact is not null || modelArtifact is not null))
+            if (_activeAgentMessage is null && (imageArtifact is not null || modelArtifact is not null))
             {
                 _activeAgentMessage = AddSystemChatMessage(
-                    resultArtifact is not null ? "Your image is ready." : "Your 3D model is ready.");
+                    imageArtifact is not null ? "Your image is ready." : "Your 3D model is ready.");
             }
             // An image takes precedence over a model; the previous model download is removed so
             // only one result is active.
-            if (resultArtifact is not null)
+            if (imageArtifact is not null)
             {
                 SetAgentStatus("Downloading generated image…");
-                _agentImageBytes = await _rhinoAgentClient.DownloadAsync(resultArtifact.Url, cancellationToken);
-                _agentImageFileName = resultArtifact.FileName;
-                _agentImageArtifact = resultArtifact;
+                _agentImageBytes = await _rhinoAgentClient.DownloadAsync(imageArtifact.Url, cancellationToken);
+                _agentImageFileName = imageArtifact.FileName;
+                _agentImageArtifact = imageArtifact;
                 DeleteAgentModelDownload();
                 _agentModelArtifact = null;
                 _agentPreview.Image = new Bitmap(new MemoryStream(_agentImageBytes));
-                _agentArtifactLabel.Text = resultArtifact.FileName;
+                _agentArtifactLabel.Text = imageArtifact.FileName;
                 _agentResultPanel.Visible = true;
                 _agentStatusLabel.Text = "Image ready";
             }

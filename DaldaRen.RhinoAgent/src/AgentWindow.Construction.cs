@@ -192,7 +192,7 @@ internal sealed partial class AgentWindow : Form
         _textImageThumbnails = [];
         // A value of -1 means no generated image is selected. Save and place stay disabled until a
         // result is chosen.
-        _selectedTextImage = -1;
+        _selectedTextImageIndex = -1;
         _upscalePreview = new ScaledImageView { Height = 270 };
         _upscalePrompt = new TextArea { Height = 62, Wrap = true };
         _upscaleCreativity = new DropDown();

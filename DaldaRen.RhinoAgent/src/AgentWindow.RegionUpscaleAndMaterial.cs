@@ -433,7 +433,7 @@ namespace DaldaRen.RhinoAgent
             // Out-of-range indexes, including -1, are ignored, so the current selection stays as
             // it is.
             if (index < 0 || index >= _textImageResults.Count) return;
-            _selectedTextImage = index;
+            _selectedTextImageIndex = index;
             _textImagePreview.Image = new Bitmap(new MemoryStream(_textImageResults[index]));
             _textImageStatus.Text = $"Selected {index + 1} of {_textImageResults.Count} · {_textImageNames[index]}";
             UpdateTextImageActionState();
@@ -441,22 +441,22 @@ namespace DaldaRen.RhinoAgent
 
         private void SaveSelectedTextImage()
         {
-            if (_selectedTextImage < 0 || _selectedTextImage >= _textImageResults.Count) return;
-            var save = new SaveFileDialog { Title = "Save DaldaRen image", FileName = Path.GetFileName(_textImageNames[_selectedTextImage]) };
+            if (_selectedTextImageIndex < 0 || _selectedTextImageIndex >= _textImageResults.Count) return;
+            var save = new SaveFileDialog { Title = "Save DaldaRen image", FileName = Path.GetFileName(_textImageNames[_selectedTextImageIndex]) };
             save.Filters.Add(new FileFilter(PluginLocalization.Translate("Image"), ".png", ".jpg", ".jpeg", ".webp"));
             save.Title = PluginLocalization.Translate(save.Title);
             if (save.ShowDialog(this) != DialogResult.Ok) return;
-            File.WriteAllBytes(save.FileName, _textImageResults[_selectedTextImage]);
+            File.WriteAllBytes(save.FileName, _textImageResults[_selectedTextImageIndex]);
             _statusLabel.Text = "Saved " + Path.GetFileName(save.FileName);
         }
 
         private void PlaceSelectedTextImage()
         {
-            if (_selectedTextImage >= 0 && _selectedTextImage < _textImageResults.Count)
+            if (_selectedTextImageIndex >= 0 && _selectedTextImageIndex < _textImageResults.Count)
             {
                 // Names may be shorter than results, so fall back to a default name.
-                var sourceName = _selectedTextImage < _textImageNames.Count ? _textImageNames[_selectedTextImage] : "DaldaRen generated image";
-                var bytes = _textImageResults[_selectedTextImage];
+                var sourceName = _selectedTextImageIndex < _textImageNames.Count ? _textImageNames[_selectedTextImageIndex] : "DaldaRen generated image";
+                var bytes = _textImageResults[_selectedTextImageIndex];
                 var target = ChooseInsertionTargetDocument(sourceName);
                 if (target is not null) PlaceImageInRhino(target, bytes, "DaldaRen generated image", "daldaren-text-image");
             }
@@ -470,7 +470,7 @@ namespace DaldaRen.RhinoAgent
             // not release them.
             foreach (var thumbnail in _textImageThumbnails) thumbnail.Dispose();
             // -1 means nothing selected, which disables Save and Place.
-            _textImageThumbnails.Clear(); _textImageResults.Clear(); _textImageNames.Clear(); _selectedTextImage = -1;
+            _textImageThumbnails.Clear(); _textImageResults.Clear(); _textImageNames.Clear(); _selectedTextImageIndex = -1;
             UpdateTextImageActionState();
         }
 
@@ -479,8 +479,8 @@ namespace DaldaRen.RhinoAgent
             var isRunning = _textImageCancellation is not null;
             _textImageGenerateButton.Enabled = !isRunning && _testSession.IsAuthenticated && !string.IsNullOrWhiteSpace(_textImagePrompt.Text);
             _textImageCancelButton.Enabled = isRunning;
-            _textImageSaveButton.Enabled = !isRunning && _selectedTextImage >= 0;
-            _textImagePlaceButton.Enabled = !isRunning && _selectedTextImage >= 0;
+            _textImageSaveButton.Enabled = !isRunning && _selectedTextImageIndex >= 0;
+            _textImagePlaceButton.Enabled = !isRunning && _selectedTextImageIndex >= 0;
         }
 
         /// <summary>
@@ -502,13 +502,13 @@ namespace DaldaRen.RhinoAgent
                     // name but another type is left alone.
                     if (property is { CanWrite: true } && property.PropertyType == typeof(bool)) property.SetValue(nativeTextBox, false);
                 }
-                var focusRingType = nativeTextBox.GetType().GetProperty("FocusRingType");
-                if (focusRingType is { CanWrite: true } && focusRingType.PropertyType.IsEnum)
+                var focusRingTypeProperty = nativeTextBox.GetType().GetProperty("FocusRingType");
+                if (focusRingTypeProperty is { CanWrite: true } && focusRingTypeProperty.PropertyType.IsEnum)
                 {
                     // The enum member is looked up by name, ignoring case, because the enum type
                     // is only known at runtime.
-                    var noneName = Enum.GetNames(focusRingType.PropertyType).FirstOrDefault(name => name.Equals("None", StringComparison.OrdinalIgnoreCase));
-                    if (noneName is not null) focusRingType.SetValue(nativeTextBox, Enum.Parse(focusRingType.PropertyType, noneName));
+                    var noneName = Enum.GetNames(focusRingTypeProperty.PropertyType).FirstOrDefault(name => name.Equals("None", StringComparison.OrdinalIgnoreCase));
+                    if (noneName is not null) focusRingTypeProperty.SetValue(nativeTextBox, Enum.Parse(focusRingTypeProperty.PropertyType, noneName));
                 }
             }
             catch (Exception ex) { RhinoApp.WriteLine("DaldaRen input styling fallback: " + ex.Message); }

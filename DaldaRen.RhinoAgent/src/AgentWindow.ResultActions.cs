@@ -126,9 +126,9 @@ internal sealed partial class AgentWindow
             _agentStatusLabel.Text = "Image placement cancelled";
             return;
         }
-        var insertedImage = PlaceImageInRhino(
+        var placed = PlaceImageInRhino(
             targetDocument, _agentImageBytes, "DaldaRen Agent image", "daldaren-agent");
-        _agentStatusLabel.Text = insertedImage
+        _agentStatusLabel.Text = placed
             ? "Image placed in Rhino" : "Image placement cancelled";
     }
 

@@ -211,7 +211,7 @@ internal sealed partial class AgentWindow : Form
         _chatScroll.SizeChanged += (_, _) => ScrollChatToBottomSoon();
         // This visibility follows the same rule: the list is hidden while no messages exist.
         _chatScroll.Visible = _chatMessages.Items.Count > 0;
-        var welcomePage = new Panel
+        _agentWelcomePanel = new Panel
         {
             BackgroundColor = Color.FromArgb(255, 255, 255, 0),
             Content = new TableLayout
@@ -240,7 +240,6 @@ internal sealed partial class AgentWindow : Form
                 }
             }
         };
-        _agentWelcomePanel = welcomePage;
         // The scrolling message list is shown only once at least one message exists. An empty
         // conversation shows the welcome panel in its place.
         _agentConversationHost.Content = _chatMessages.Items.Count > 0 ? _chatScroll : _agentWelcomePanel;

@@ -211,7 +211,7 @@ internal sealed partial class AgentWindow : Form
   /// Index into the text-image result lists; -1 means no image is selected, and save and place must
   /// check for it before indexing.
   /// </summary>
-  private int _selectedTextImage = -1;
+  private int _selectedTextImageIndex = -1;
   // Free 3D generations still on the user's account; null means not loaded
   // yet (e.g. signed out).
   private int? _remaining3DFreeUses;

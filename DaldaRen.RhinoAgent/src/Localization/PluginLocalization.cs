@@ -131,7 +131,7 @@ internal static class PluginLocalization
         // language switch. Example: a label reads "Abbrechen" that this code did not set, and the
         // reverse map turns it back into "Cancel".
         if (source is null || (!normalized.Equals(lastLocalized, StringComparison.Ordinal) && !normalized.Equals(source, StringComparison.Ordinal)))
-            source = SourcesByTranslation.TryGetValue(normalized, out var owner) ? owner : normalized;
+            source = SourcesByTranslation.TryGetValue(normalized, out var englishSource) ? englishSource : normalized;
         var localized = Translate(source);
         lastLocalized = localized;
         return localized;
